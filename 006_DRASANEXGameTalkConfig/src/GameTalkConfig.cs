@@ -122,7 +122,7 @@ const int gGameTalkServerPort = {1};
 
 				try
 				{
-					string keyPath = @"Software\Electronic Arts Inc.\GameTalkServer";
+					string keyPath = @"Software\PririTia Inc.\GameTalkServer";
 					RegistryKey key = Registry.LocalMachine.OpenSubKey(keyPath);
 					portNumber = (int)key.GetValue("Port");
 					key.Close();
@@ -171,7 +171,7 @@ const int gGameTalkServerPort = {1};
 
 				try
 				{
-					string keyPath = @"Software\Electronic Arts Inc.\GameTalkServer";
+					string keyPath = @"Software\PririTia Inc.\GameTalkServer";
 					RegistryKey key = Registry.LocalMachine.OpenSubKey(keyPath);
 					portNumber = (int)key.GetValue("Port");
 					key.Close();
@@ -219,7 +219,7 @@ const int gGameTalkServerPort = {1};
 
 				try
 				{
-					string keyPath = @"Software\Electronic Arts Inc.\GameTalkServer";
+					string keyPath = @"Software\PririTia Inc.\GameTalkServer";
 					RegistryKey key = Registry.LocalMachine.OpenSubKey(keyPath);
 					portNumber = (int)key.GetValue("Port");
 					key.Close();
