@@ -32,7 +32,7 @@ namespace DRASANEX.FileTalk
         private int GetEnumIndex(byte[] numAsByteArray)
         {
             MemoryStream    stream          = new MemoryStream(numAsByteArray);
-            BinaryReader    reader          = new PlatformBinaryReader(mBigEndian, stream); 
+            PlatformBinaryReader reader      = new PlatformBinaryReader(mBigEndian, stream); 
 
             int enumIndex = reader.ReadInt32();
             reader.Close();
@@ -42,7 +42,7 @@ namespace DRASANEX.FileTalk
         public static byte[] GetEnumIndexBytes(int enumIndex, bool bigEndian)
         {
             MemoryStream    stream      = new MemoryStream();
-            BinaryWriter    writer      = new PlatformBinaryWriter(bigEndian, stream); 
+            PlatformBinaryWriter writer  = new PlatformBinaryWriter(bigEndian, stream); 
 
             writer.Write(enumIndex);
             long arraySize = stream.Position;
@@ -55,7 +55,7 @@ namespace DRASANEX.FileTalk
         private byte[] GetBinaryArrayOfFileSystemInfo(FileSystemInfo[] fileSystemInfos)
         {
             MemoryStream    stream      = new MemoryStream();
-            BinaryWriter    writer      = new PlatformBinaryWriter(mBigEndian, stream); 
+            PlatformBinaryWriter writer  = new PlatformBinaryWriter(mBigEndian, stream); 
             ulong           filePtr     = 0;
 
             // number of file entries
@@ -113,7 +113,7 @@ namespace DRASANEX.FileTalk
             System.Diagnostics.Trace.WriteLine(methodName + ": Exception Hash-Code: " + hashCode + " Exception: " + exception.Message + " Tagged On Message: " + taggedOnMessage + System.Environment.NewLine + exception.StackTrace);
 
             MemoryStream    stream      = new MemoryStream();
-            BinaryWriter    writer      = new PlatformBinaryWriter(mBigEndian, stream); 
+            PlatformBinaryWriter writer  = new PlatformBinaryWriter(mBigEndian, stream); 
 
             writer.Write(hashCode);
             writer.Write(exception.Message + taggedOnMessage);
@@ -168,7 +168,7 @@ namespace DRASANEX.FileTalk
 
             // send reply
             GameTalkMessage     replyMessage    = new GameTalkMessage(message.ChannelId);
-            replyMessage.AddKeyContentAsBinary("", GetEnumIndexBytes((int)FileTalkMessage.MessageID.GetFileInfoResponse, mBigEndian)); // message id
+            replyMessage.AddKeyContentAsBinary("", GetEnumIndexBytes((int)FileTalkMessage.MessageID.FileInfoResponse, mBigEndian)); // message id
             replyMessage.AddKeyContentAsBinary("", errorBytes);                                                                         // error string
             replyMessage.AddKeyContentAsBinary("FileInfos", bytes);                                                                     // file info list payload
             GameTalkManager.Instance.Send(replyTo, replyMessage);
@@ -242,7 +242,7 @@ namespace DRASANEX.FileTalk
         {
             // send final reply with error message
             GameTalkMessage     replyMessage  = new GameTalkMessage(channelId);
-            replyMessage.AddKeyContentAsBinary("", GetEnumIndexBytes((int)FileTalkMessage.MessageID.GetFileContentResponse, mBigEndian)); // message id
+            replyMessage.AddKeyContentAsBinary("", GetEnumIndexBytes((int)FileTalkMessage.MessageID.GetFileResponse, mBigEndian)); // message id
             replyMessage.AddKeyContentAsBinary("", errorMsg);                                                                       // error string if applicable
             replyMessage.AddKeyContentAsString("Done", "Done");                                                                     // payload
             GameTalkManager.Instance.Send(target, replyMessage);
@@ -294,7 +294,7 @@ namespace DRASANEX.FileTalk
 
                 // send an initial message contain the file length
                 GameTalkMessage firstMessage  = new GameTalkMessage(message.ChannelId);
-                firstMessage.AddKeyContentAsBinary("", GetEnumIndexBytes((int)FileTalkMessage.MessageID.GetFileContentResponse, mBigEndian)); // message id
+                firstMessage.AddKeyContentAsBinary("", GetEnumIndexBytes((int)FileTalkMessage.MessageID.GetFileResponse, mBigEndian)); // message id
                 firstMessage.AddKeyContentAsBinary("", errorBytes);                                                                         // error string
                 firstMessage.AddKeyContentAsString("FileSize", bytes.Length.ToString());                                                    // file size
                 GameTalkManager.Instance.Send(replyTo, firstMessage);
@@ -305,7 +305,7 @@ namespace DRASANEX.FileTalk
                     System.Array.Copy(bytes, arrayIndex, tmpBytes, 0, incrementalSize);
 
                     GameTalkMessage replyMessage  = new GameTalkMessage(message.ChannelId);
-                    replyMessage.AddKeyContentAsBinary("", GetEnumIndexBytes((int)FileTalkMessage.MessageID.GetFileContentResponse, mBigEndian)); // message id
+                    replyMessage.AddKeyContentAsBinary("", GetEnumIndexBytes((int)FileTalkMessage.MessageID.GetFileResponse, mBigEndian)); // message id
                     replyMessage.AddKeyContentAsBinary("", errorBytes);                                                                     // error string
                     replyMessage.AddKeyContentAsBinary("File", tmpBytes);                                                                   // bytes
                     arrayIndex += incrementalSize;
@@ -318,7 +318,7 @@ namespace DRASANEX.FileTalk
                     byte[] tmpBytes = new byte[incrementalSize];
                     System.Array.Copy(bytes, arrayIndex, tmpBytes, 0, incrementalSize);
                     GameTalkMessage replyMessage  = new GameTalkMessage(message.ChannelId);
-                    replyMessage.AddKeyContentAsBinary("", GetEnumIndexBytes((int)FileTalkMessage.MessageID.GetFileContentResponse, mBigEndian)); // message id
+                    replyMessage.AddKeyContentAsBinary("", GetEnumIndexBytes((int)FileTalkMessage.MessageID.GetFileResponse, mBigEndian)); // message id
                     replyMessage.AddKeyContentAsBinary("", errorBytes);                                                                     // error string
                     replyMessage.AddKeyContentAsBinary("File", tmpBytes);                                                                   // bytes
                     GameTalkManager.Instance.Send(replyTo, replyMessage);
@@ -339,7 +339,7 @@ namespace DRASANEX.FileTalk
         {
             // send final reply
             GameTalkMessage     replyMessage  = new GameTalkMessage(channelId);
-            replyMessage.AddKeyContentAsBinary("", GetEnumIndexBytes((int)FileTalkMessage.MessageID.SendFileContentDone, mBigEndian)); // message id
+            replyMessage.AddKeyContentAsBinary("", GetEnumIndexBytes((int)FileTalkMessage.MessageID.SendFileResponse, mBigEndian)); // message id
             replyMessage.AddKeyContentAsBinary("", errorMsg);                                                                           // error string
             replyMessage.AddKeyContentAsString("Done", "Done");
             GameTalkManager.Instance.Send(target, replyMessage);
@@ -418,18 +418,18 @@ namespace DRASANEX.FileTalk
 
             switch(messageId)
             {
-                case FileTalkMessage.MessageID.SetFilePathRootMessage:
+                case FileTalkMessage.MessageID.SetClientFileRoot:
                 {
                     SetFilePathRoot(gameTalkMessage.GetContentAsString(1));
                     break;
                 }
-                case FileTalkMessage.MessageID.ClearFilePathRootMessage:
+                case FileTalkMessage.MessageID.RemoveClientFileRoot:
                 {
                     SetFilePathRoot(null);
                     break;
                 }
                 // time to set the file root for any file transmitters around. The TentativeFileRoot is set for them until this message comes along.
-                case FileTalkMessage.MessageID.SetTentativeFilePathRootMessage:
+                case FileTalkMessage.MessageID.SetTentativeFileRoot:
                 {
                     if(gameTalkMessage.NumberOfKeys != 3)
                         return;
@@ -452,7 +452,7 @@ namespace DRASANEX.FileTalk
                     }
                     break;
                 }
-                case FileTalkMessage.MessageID.ConfirmTentativeFilePathRootMessage:
+                case FileTalkMessage.MessageID.AcceptTentativeFileRoot:
                 {
                     if(gameTalkMessage.NumberOfKeys != 2)
                         return;
@@ -491,16 +491,16 @@ namespace DRASANEX.FileTalk
 
             switch(messageId)
             {
-                case FileTalkMessage.MessageID.GetFileInfoRequest:
+                case FileTalkMessage.MessageID.FileInfoRequest:
                     RespondToFileInfoRequest(gameTalkMessage);
                     break;
-                case FileTalkMessage.MessageID.GetFileContentRequest:
+                case FileTalkMessage.MessageID.GetFileRequest:
                     RespondToGetFileRequest(gameTalkMessage);
                     break;
-                case FileTalkMessage.MessageID.SendFileContentRequest:
+                case FileTalkMessage.MessageID.SendFileRequest:
                     RespondToSendFileRequest(gameTalkMessage);
                     break;
-                case FileTalkMessage.MessageID.StartFileNotificationRequest:
+                case FileTalkMessage.MessageID.FileNotificationRequest:
                 {
                     try
                     {
@@ -509,9 +509,9 @@ namespace DRASANEX.FileTalk
                     catch(Exception exception)
                     {
                         byte[] errorBytes =  GetErrorBytes("ProcessMessage", exception, null);
-                        // Send StartFileNotificationFailureResponse
+                        // Send a FileNotificationResponse carrying the failure
                         GameTalkMessage replyMessage  = new GameTalkMessage(gameTalkMessage.ChannelId);
-                        replyMessage.AddKeyContentAsBinary("", GetEnumIndexBytes((int)FileTalkMessage.MessageID.StartFileNotificationFailureResponse, mBigEndian)); // message id
+                        replyMessage.AddKeyContentAsBinary("", GetEnumIndexBytes((int)FileTalkMessage.MessageID.FileNotificationResponse, mBigEndian)); // message id
                         replyMessage.AddKeyContentAsBinary("", errorBytes);                                                                     // error
                         replyMessage.AddKeyContentAsString("", "");                                                                             // unused
                         replyMessage.AddKeyContentAsString("", "");                                                                             // unused
@@ -645,6 +645,7 @@ namespace DRASANEX.FileTalk
             mStreamingMode      = streamingMode;
             mFilePath           = filePath;
             mOverwrite          = overwrite;
+            CreateDirectoryIfNotExistent();
             if(mOverwrite)
             {
                 mFileStream = new System.IO.FileStream(mFilePath, System.IO.FileMode.Create, System.IO.FileAccess.Write, System.IO.FileShare.ReadWrite, (int)mByteArraySize);
