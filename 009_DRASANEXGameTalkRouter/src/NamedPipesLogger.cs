@@ -84,12 +84,18 @@ namespace DRASANEX.GameTalkRouter
         {
         }
 
+        ~NamedPipesLogger()
+        {
+            Dispose();
+        }
+
         /// <summary>
         /// Writers are closed before their pipe servers, so the buffered text flushes while the
         /// pipe is still open. Clearing mActive first lets every loop end after its current sleep.
         /// </summary>
-        ~NamedPipesLogger()
+        public void Dispose()
         {
+            ServerEventManager.LoggerUnregister(mLoggerEventHandler);
             mActive = false;
 
             try
@@ -387,9 +393,9 @@ namespace DRASANEX.GameTalkRouter
                     break;
                 case LoggingEventType.LogMessageReceived:
                     {
-                        // At Normal level, received and sent traffic is dropped. Hidden messages
+                        // At NO_MESSAGE_LOGGING level, received and sent traffic is dropped. Hidden messages
                         // are still recorded.
-                        if (LoggingLevel.Normal == ConfigReader.Instance.LogLevel)
+                        if (LoggingLevel.NO_MESSAGE_LOGGING == ConfigReader.Instance.LogLevel)
                             return;
                         string text = "MessageReceived: " + e.Param.ToString().Trim();
                         TrafficWrite(text);
@@ -397,7 +403,7 @@ namespace DRASANEX.GameTalkRouter
                     break;
                 case LoggingEventType.LogMessageSent:
                     {
-                        if (LoggingLevel.Normal == ConfigReader.Instance.LogLevel)
+                        if (LoggingLevel.NO_MESSAGE_LOGGING == ConfigReader.Instance.LogLevel)
                             return;
                         string text = "MessageSent: " + e.Param.ToString().Trim();
                         TrafficWrite(text);
