@@ -24,6 +24,7 @@ namespace GameTalk.Tests
             probe.Start();
             int port = ((IPEndPoint)probe.LocalEndpoint).Port;
             probe.Stop();
+            object oldPort = RegistrySettings.GetValue("Port");
             Configuration.Instance.SetGameTalkServerPortNum(port);
             RegistrySettings.SetValue("Version", null);
 
@@ -52,6 +53,7 @@ namespace GameTalk.Tests
                 if (console != null) console.Shutdown();
                 if (game != null) game.Shutdown();
                 server.End();
+                RegistrySettings.SetValue("Port", oldPort);
             }
         }
     }

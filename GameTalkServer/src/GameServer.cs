@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
-using System.Net;
 using System.Net.NetworkInformation;
 using System.Reflection;
 using System.ServiceProcess;
@@ -66,10 +65,9 @@ namespace DRASANEX.GameTalkServer
             Configuration.Instance.SetInstalledGameTalkVersion(version, RegistrySettings.RunningAsApp());
             Configuration.Instance.SetGameTalkServerPortNum(mTcpServer.Port);
 
-            string ipAddress = Network.ResolveIpAddress(Dns.GetHostName());
+            // The router itself logs its address and port when it starts.
             Log(LoggingEventType.LogComment, "GameTalk Server " + version + " started"
                 + (RegistrySettings.RunningAsApp() ? " as an application" : " as the service " + ServiceName));
-            Log(LoggingEventType.LogConfiguration, "IpAddress: " + ipAddress + " Port: " + mTcpServer.Port);
 
             StartPlugins();
 
