@@ -155,6 +155,9 @@ namespace DRASANEX.GameTalkMessages
                 if (result == null)
                     return false;
 
+                bool parsed = false;
+                if (result is string && bool.TryParse((string)result, out parsed))
+                    return parsed;
                 if (result is bool)
                 {
                     bool value = (bool)result;
