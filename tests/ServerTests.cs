@@ -56,5 +56,19 @@ namespace GameTalk.Tests
                 RegistrySettings.SetValue("Port", oldPort);
             }
         }
+
+        [Fact]
+        public void NetworkCheckSettingReadsBackAsSet()
+        {
+            Configuration.Instance.SetCheckNetworkConnectivity(true);
+            try
+            {
+                Assert.True(Configuration.Instance.CheckNetworkConnectivity());
+            }
+            finally
+            {
+                RegistrySettings.SetValue("CheckNetworkConnectivity", null);
+            }
+        }
     }
 }
