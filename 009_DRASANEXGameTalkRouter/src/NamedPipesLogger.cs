@@ -48,6 +48,11 @@ namespace DRASANEX.GameTalkRouter
                 mMiscWriterConnectionsThread = new Thread(new ThreadStart(this.MiscWriterConnectionThread));
                 mMiscWriterThread = new Thread(new ThreadStart(this.WriteMiscLog));
 
+                // A thread parked in WaitForConnection is not woken by closing its pipe, so none of
+                // these may keep the process alive.
+                foreach (Thread thread in new Thread[] { mTrafficWriterConnectionThread, mTrafficWriterThread, mConnectionsWriterConnectionThread, mConnectionsWriterThread, mMiscWriterConnectionsThread, mMiscWriterThread })
+                    thread.IsBackground = true;
+
                 mTrafficWriterConnectionThread.Start();
                 mTrafficWriterThread.Start();
                 mConnectionsWriterConnectionThread.Start();
@@ -172,7 +177,7 @@ namespace DRASANEX.GameTalkRouter
                     {
                         isConnected = mTrafficPipeServer.IsConnected;
                     }
-                    while (!isConnected)
+                    while (!isConnected && mActive)
                     {
                         try
                         {
@@ -239,7 +244,7 @@ namespace DRASANEX.GameTalkRouter
                     {
                         isConnected = mConnectionPipeServer.IsConnected;
                     }
-                    while (!isConnected)
+                    while (!isConnected && mActive)
                     {
                         try
                         {
@@ -298,7 +303,7 @@ namespace DRASANEX.GameTalkRouter
                     {
                         isConnected = mMiscPipeServer.IsConnected;
                     }
-                    while (!isConnected)
+                    while (!isConnected && mActive)
                     {
                         try
                         {
