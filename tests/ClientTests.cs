@@ -334,7 +334,7 @@ namespace GameTalk.Tests
                     Buffer.BlockCopy(first, 7, rest, 0, first.Length - 7);
                     second.CopyTo(rest, first.Length - 7);
                     third.CopyTo(rest, first.Length - 7 + second.Length);
-                    Task writer = Task.Run(delegate
+                    Thread writer = new Thread(delegate ()
                     {
                         server.Write(new byte[] { first[0], first[1] });
                         Thread.Sleep(50);
@@ -342,9 +342,10 @@ namespace GameTalk.Tests
                         Thread.Sleep(50);
                         server.Write(rest);
                     });
+                    writer.Start();
 
                     WaitFor(delegate { lock (received) return received.Count >= 3; }, multiThreaded ? (Action)null : connection.Poll);
-                    Assert.True(writer.Wait(5000));
+                    Assert.True(writer.Join(5000));
                     lock (received)
                         Assert.Equal(new string[] { "1", "22", "333" }, received.ToArray());
                 }
