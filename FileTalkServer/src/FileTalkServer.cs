@@ -3,6 +3,7 @@ using System.ComponentModel;
 using System.ServiceProcess;
 using System.Threading;
 using DRASANEX.GameTalk;
+using DRASANEX.GameTalkMessages;
 using DRASANEX.FileTalk;
 using DRASANEX.FileTalkMessages;
 
@@ -11,7 +12,7 @@ namespace DRASANEX.FileTalkServer
     /// <summary>
     /// The FileTalk service "FileTalkServer": connects to GameTalk as Service.FileTalk and answers
     /// the games' file requests through FileTalkManager. With -RunServerAsApp it runs in this
-    /// process instead, until Ctrl+C.
+    /// process instead, until it is ended.
     /// </summary>
     public class FileTalkService : ServiceBase
     {
@@ -46,15 +47,11 @@ namespace DRASANEX.FileTalkServer
 
         static void Main(string[] args)
         {
-            if(args.Length > 0 && args[0] == "-RunServerAsApp")
+            if(Array.IndexOf(args, Configuration.RunServerAsAppCommandLineArgs) >= 0)
             {
-                ManualResetEvent stopEvent = new ManualResetEvent(false);
-                Console.CancelKeyPress += delegate(object sender, ConsoleCancelEventArgs e) { e.Cancel = true; stopEvent.Set(); };
-
                 StartFileTalk(true);
-                Console.WriteLine("FileTalkServer running as an application (" + FileTalkMessage.sFileTalkServerID + "), Ctrl+C stops it");
-                stopEvent.WaitOne();
-                StopFileTalk();
+                Console.WriteLine("FileTalkServer running as an application (" + FileTalkMessage.sFileTalkServerID + ") until it is ended");
+                Thread.Sleep(Timeout.Infinite);
             }
             else
             {
