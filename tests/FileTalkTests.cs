@@ -375,7 +375,7 @@ namespace GameTalk.Tests
                 Assert.False(Resolves(game, "rooted.txt"));
 
                 FileTalkManager.Instance.SetFileRootForClient("Game.PC", folder);
-                Thread.Sleep(300);   // the installer's message goes through the sender's own ClientContext
+                Thread.Sleep(500);   // the installer's message goes through the sender's own ClientContext
                 Assert.False(Resolves(game, "rooted.txt"));
 
                 game.Send(FileTalkMessage.sFileTalkConfigChannel, FileTalkMessage.MessageID.AcceptTentativeFileRoot, "Accept", "");
