@@ -260,7 +260,7 @@ namespace DRASANEX.GameTalkMessages
 
         private byte[] SwapBytes(byte[] byteArray, int index, int count, Endian endian)
         {
-            if (!BitConverter.IsLittleEndian || Endian.LittleEndian != endian)
+            if (BitConverter.IsLittleEndian == (Endian.LittleEndian == endian))
                 return byteArray;
 
             byte[] returnBytes = new byte[byteArray.Length];
@@ -534,6 +534,7 @@ namespace DRASANEX.GameTalkMessages
                             }
 
                             AddKeyContent(key, content, type, typeCode, typeSize);
+                            mKeysContents[mKeysContents.Count - 1].IsLittleEndian = (Endian.LittleEndian == endian);
                         }
 
                         // If there is data after the keys, it is chunk based information.
@@ -1183,19 +1184,19 @@ namespace DRASANEX.GameTalkMessages
                 kc = new KeyContent(key, Format.Binary, content, BitConverter.IsLittleEndian, Format.Float, 4); // sizeof(float)
             else if (content is double || content is double[])
                 kc = new KeyContent(key, Format.Binary, content, BitConverter.IsLittleEndian, Format.Double, 8); // sizeof(double)
-            else if (content is sbyte || content is sbyte[])
+            else if (content is sbyte || content.GetType() == typeof(sbyte[]))
                 kc = new KeyContent(key, Format.Binary, content, BitConverter.IsLittleEndian, Format.Int8, 1); // sizeof(sbyte)
             else if (content is byte || content is byte[])
                 kc = new KeyContent(key, Format.Binary, content, BitConverter.IsLittleEndian, Format.UInt8, 1); // sizeof(byte)
-            else if (content is short || content is short[])
+            else if (content is short || content.GetType() == typeof(short[]))
                 kc = new KeyContent(key, Format.Binary, content, BitConverter.IsLittleEndian, Format.Int16, 2); // sizeof(short)
             else if (content is ushort || content is ushort[])
                 kc = new KeyContent(key, Format.Binary, content, BitConverter.IsLittleEndian, Format.UInt16, 2); // sizeof(ushort)
-            else if (content is int || content is int[])
+            else if (content is int || content.GetType() == typeof(int[]))
                 kc = new KeyContent(key, Format.Binary, content, BitConverter.IsLittleEndian, Format.Int32, 4); // sizeof(int)
             else if (content is uint || content is uint[])
                 kc = new KeyContent(key, Format.Binary, content, BitConverter.IsLittleEndian, Format.UInt32, 4); // sizeof(uint)
-            else if (content is long || content is long[])
+            else if (content is long || content.GetType() == typeof(long[]))
                 kc = new KeyContent(key, Format.Binary, content, BitConverter.IsLittleEndian, Format.Int64, 8); // sizeof(long)
             else if (content is ulong || content is ulong[])
                 kc = new KeyContent(key, Format.Binary, content, BitConverter.IsLittleEndian, Format.UInt64, 8); // sizeof(ulong)
@@ -1483,13 +1484,13 @@ namespace DRASANEX.GameTalkMessages
                 result = values.ToArray();
             }
             else if (content is sbyte)
-                result = BitConverter.GetBytes((Int16)(sbyte)content);
+                result = new byte[] { (byte)(sbyte)content };
             else if (content is sbyte[])
             {
                 List<byte> values = new List<byte>();
                 sbyte[] array = (sbyte[])content;
                 for (int i = 0; i < array.Length; i++)
-                    values.AddRange(BitConverter.GetBytes((Int16)array[i]));
+                    values.Add((byte)array[i]);
                 result = values.ToArray();
             }
             else if (content is byte)
