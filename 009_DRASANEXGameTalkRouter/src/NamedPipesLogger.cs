@@ -48,6 +48,11 @@ namespace DRASANEX.GameTalkRouter
                 mMiscWriterConnectionsThread = new Thread(new ThreadStart(this.MiscWriterConnectionThread));
                 mMiscWriterThread = new Thread(new ThreadStart(this.WriteMiscLog));
 
+                // A thread parked in WaitForConnection is not woken by closing its pipe, so none of
+                // these may keep the process alive.
+                foreach (Thread thread in new Thread[] { mTrafficWriterConnectionThread, mTrafficWriterThread, mConnectionsWriterConnectionThread, mConnectionsWriterThread, mMiscWriterConnectionsThread, mMiscWriterThread })
+                    thread.IsBackground = true;
+
                 mTrafficWriterConnectionThread.Start();
                 mTrafficWriterThread.Start();
                 mConnectionsWriterConnectionThread.Start();
@@ -84,12 +89,18 @@ namespace DRASANEX.GameTalkRouter
         {
         }
 
+        ~NamedPipesLogger()
+        {
+            Dispose();
+        }
+
         /// <summary>
         /// Writers are closed before their pipe servers, so the buffered text flushes while the
         /// pipe is still open. Clearing mActive first lets every loop end after its current sleep.
         /// </summary>
-        ~NamedPipesLogger()
+        public void Dispose()
         {
+            ServerEventManager.LoggerUnregister(mLoggerEventHandler);
             mActive = false;
 
             try
@@ -166,7 +177,7 @@ namespace DRASANEX.GameTalkRouter
                     {
                         isConnected = mTrafficPipeServer.IsConnected;
                     }
-                    while (!isConnected)
+                    while (!isConnected && mActive)
                     {
                         try
                         {
@@ -233,7 +244,7 @@ namespace DRASANEX.GameTalkRouter
                     {
                         isConnected = mConnectionPipeServer.IsConnected;
                     }
-                    while (!isConnected)
+                    while (!isConnected && mActive)
                     {
                         try
                         {
@@ -292,7 +303,7 @@ namespace DRASANEX.GameTalkRouter
                     {
                         isConnected = mMiscPipeServer.IsConnected;
                     }
-                    while (!isConnected)
+                    while (!isConnected && mActive)
                     {
                         try
                         {
@@ -387,9 +398,9 @@ namespace DRASANEX.GameTalkRouter
                     break;
                 case LoggingEventType.LogMessageReceived:
                     {
-                        // At Normal level, received and sent traffic is dropped. Hidden messages
+                        // At NO_MESSAGE_LOGGING level, received and sent traffic is dropped. Hidden messages
                         // are still recorded.
-                        if (LoggingLevel.Normal == ConfigReader.Instance.LogLevel)
+                        if (LoggingLevel.NO_MESSAGE_LOGGING == ConfigReader.Instance.LogLevel)
                             return;
                         string text = "MessageReceived: " + e.Param.ToString().Trim();
                         TrafficWrite(text);
@@ -397,7 +408,7 @@ namespace DRASANEX.GameTalkRouter
                     break;
                 case LoggingEventType.LogMessageSent:
                     {
-                        if (LoggingLevel.Normal == ConfigReader.Instance.LogLevel)
+                        if (LoggingLevel.NO_MESSAGE_LOGGING == ConfigReader.Instance.LogLevel)
                             return;
                         string text = "MessageSent: " + e.Param.ToString().Trim();
                         TrafficWrite(text);
