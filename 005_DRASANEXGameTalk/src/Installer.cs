@@ -91,8 +91,9 @@ namespace DRASANEX.GameTalk
         {
             try
             {
-                if (Process.GetProcessesByName("GameTalkViewer").Length > 0)
-                    return;
+                foreach (Process process in Process.GetProcesses())
+                    if (Configuration.GetProgramName(process) == "GameTalkViewer")
+                        return;
 
                 StartProcess(Path.Combine(InstallFolder, "GameTalkViewer.exe"),
                     startServerAsApp ? Configuration.RunServerAsAppCommandLineArgs : "");

@@ -4,6 +4,7 @@ using System.Text;
 using Microsoft.Win32;
 using System.Runtime.CompilerServices;
 using System.Diagnostics;
+using System.IO;
 using System.Diagnostics.CodeAnalysis;
 
 namespace DRASANEX.GameTalkMessages
@@ -310,12 +311,34 @@ namespace DRASANEX.GameTalkMessages
 
             foreach (Process process in Process.GetProcesses())
             {
-                if (process.ProcessName.ToLower().Contains(GameTalkName))
+                if (GetProgramName(process).ToLower().Contains(GameTalkName))
                 {
                     return process;
                 }
             }
             return null;
+        }
+
+        /// <summary>
+        /// The name of the program a process runs. Under Mono every program's process bears the
+        /// runtime's name, so the last .exe on its command line names the program.
+        /// </summary>
+        public static string GetProgramName(Process process)
+        {
+            string name = process.ProcessName;
+            if (name.StartsWith("mono"))
+            {
+                try
+                {
+                    foreach (string arg in File.ReadAllText("/proc/" + process.Id + "/cmdline").Split('\0'))
+                        if (arg.EndsWith(".exe", StringComparison.OrdinalIgnoreCase))
+                            name = Path.GetFileNameWithoutExtension(arg);
+                }
+                catch
+                {
+                }
+            }
+            return name;
         }
         #endregion
     }
