@@ -48,6 +48,7 @@ namespace GameTalk.Tests
             ((GameTalkInstance.GameTalkConfig)config.GetValue(GameTalkManager.Instance)).AutoInstallGameTalkServer = false;
             GameTalkManager.Instance.Initialize(FileTalkMessage.sFileTalkServerID, "localhost", "PC", true);
             FileTalkManager.Instance.Initialize(GameTalkManager.Instance);
+            Thread.Sleep(200);   // the router takes the FileTalk channel filter before a game's first request
 
             Root = Path.Combine(Path.GetTempPath(), "filetalk-tests-" + Guid.NewGuid().ToString("N"));
             Directory.CreateDirectory(Root);
