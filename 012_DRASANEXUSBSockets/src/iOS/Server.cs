@@ -66,6 +66,15 @@ namespace DRASANEX.USBSockets.iOS
             return;
         }
 
+		/// <summary>
+		/// Subscribes to libimobiledevice's device events; each one reaches idevice_event_cb_t of
+		/// the current instance.
+		/// </summary>
+		public unsafe void StartServer()
+		{
+			Module1.idevice_event_subscribe(Module1.sEventCallback, null);
+		}
+
 		public sealed override void StopServer()
 		{
 			Module1.idevice_event_unsubscribe();
