@@ -64,7 +64,7 @@ namespace DRASANEX.GameTalkRouter
         {
             set
             {
-                mProcessDataFromWire = value;
+                mProcessDataFromWire = !value;
 
             }
             get
