@@ -19,7 +19,7 @@ namespace GameTalk.Tests
     /// </summary>
     public class UsbTests : IDisposable
     {
-        private static readonly string sBin = Path.GetDirectoryName(typeof(UsbTests).Assembly.Location);
+        private static readonly string sBin = Path.GetDirectoryName(new Uri(typeof(UsbTests).Assembly.CodeBase).LocalPath);
         private readonly string mDir = Path.Combine(Path.GetTempPath(), "usbtests-" + Guid.NewGuid().ToString("N"));
         private readonly List<Process> mProcesses = new List<Process>();
 
@@ -189,8 +189,8 @@ namespace GameTalk.Tests
             List<string> events = new List<string>();
             using (Server server = new Server())
             {
-                server.DeviceConnected += udid => events.Add("add " + udid);
-                server.DeviceDisconnected += udid => events.Add("remove " + udid);
+                server.DeviceConnected += id => events.Add("add " + id);
+                server.DeviceDisconnected += id => events.Add("remove " + id);
 
                 byte[] udid = Encoding.ASCII.GetBytes("00008030-001\0");
                 fixed (byte* text = udid)
