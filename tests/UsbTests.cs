@@ -36,15 +36,18 @@ namespace GameTalk.Tests
         {
             public readonly StringBuilder mText = new StringBuilder();
 
+            public bool Has(string text)
+            {
+                lock (mText)
+                    return mText.ToString().Contains(text);
+            }
+
             public bool WaitFor(string text)
             {
                 for (int i = 0; i < 100; i++)
                 {
-                    lock (mText)
-                    {
-                        if (mText.ToString().Contains(text))
-                            return true;
-                    }
+                    if (Has(text))
+                        return true;
                     Thread.Sleep(100);
                 }
                 return false;
@@ -140,11 +143,17 @@ namespace GameTalk.Tests
                 client.RegisterMessageHandler(m => { content = m.GetContent("Text") as string; received.Set(); }, "Fifa");
 
                 deviceProcess.StandardInput.WriteLine("attach");
-                Assert.True(notices.WaitFor("(ConnectedTargetMessage) ()] [(Game.iOS)"));
+                Assert.True(console.WaitFor("Connected:"));
 
+                // The device names itself through the console's first packets, soon after the
+                // connection; the client sends until the console gets one.
                 GameTalkMessage msg = new GameTalkMessage("Fifa");
                 msg.AddKeyContent("ConsoleCommand", "reload", GameTalkMessage.Format.String);
-                Assert.True(client.Send("Game.iOS", msg));
+                for (int i = 0; (i < 50) && !console.Has("Received from Game.PC"); i++)
+                {
+                    Assert.True(client.Send("Game.iOS", msg));
+                    Thread.Sleep(200);
+                }
                 Assert.True(console.WaitFor("Received from Game.PC: Fifa [(ConsoleCommand) (reload)]"));
 
                 consoleProcess.StandardInput.WriteLine("Game.PC Fifa hello");
@@ -173,8 +182,15 @@ namespace GameTalk.Tests
                 game.RegisterMessageHandler(m => received.Set(), "Fifa");
                 GameTalkMessage msg = new GameTalkMessage("Fifa");
                 msg.AddKeyContent("ConsoleCommand", "reload", GameTalkMessage.Format.String);
-                Assert.True(console.Send("Game.PC", msg));
-                Assert.True(received.WaitOne(10000));
+                // The game's channel filter reaches the server on its own connection, maybe
+                // after the console's first message, so the console sends until one arrives.
+                bool delivered = false;
+                for (int i = 0; (i < 50) && !delivered; i++)
+                {
+                    Assert.True(console.Send("Game.PC", msg));
+                    delivered = received.WaitOne(200);
+                }
+                Assert.True(delivered);
             }
             finally
             {

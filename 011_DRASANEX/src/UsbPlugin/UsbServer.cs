@@ -50,7 +50,11 @@ namespace UsbPlugin
             // once.
             if (mUsbServer != null)
             {
-                 mAddListenerDelegate(new USBListener(uuid));
+                 USBListener listener = new USBListener(uuid);
+                 mAddListenerDelegate(listener);
+                 // A device, like a registered console, gets the messages of every channel. Sent
+                 // once the server holds the listener, which ignores events of listeners it lacks.
+                 ServerEventManager.Send(listener, new ServerEventArgs(ServerEventType.RegisterClientToAllChannels, listener.TargetNameLowerCase));
             }
         }
 

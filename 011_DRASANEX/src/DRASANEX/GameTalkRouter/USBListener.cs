@@ -55,9 +55,6 @@ namespace DRASANEX.GameTalkRouter
 
             // Then call the base method to finish the connection process
             base.OnReceiptOfConnectorsName(sendTargetTheirName);
-
-            // A device, like a registered console, gets the messages of every channel
-            ServerEventManager.Send(this, new ServerEventArgs(ServerEventType.RegisterClientToAllChannels, mTargetNameLowerCase));
         }
 
         /**********************************************************
