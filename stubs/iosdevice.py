@@ -147,8 +147,7 @@ class Muxd:
                 req = plistlib.loads(self.recv_exact(sock, struct.unpack(">I", header)[0]))
                 request = req.get("Request")
                 reply = {"Request": request}
-                values = {"DeviceName": self.args.name, "UniqueDeviceID": self.args.udid,
-                          "ProductType": "iPhone10,1", "ProductVersion": "14.0", "DeviceClass": "iPhone"}
+                values = {"DeviceName": self.args.name, "UniqueDeviceID": self.args.udid}
                 if request == "QueryType":
                     reply["Type"] = "com.apple.mobile.lockdown"
                 elif request == "GetValue":
