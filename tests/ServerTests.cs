@@ -44,8 +44,13 @@ namespace GameTalk.Tests
 
                 GameTalkMessage msg = new GameTalkMessage("Fifa");
                 msg.AddKeyContent("ConsoleCommand", "reload", GameTalkMessage.Format.String);
-                Assert.True(console.Send("Game.PC", msg));
-                Assert.True(received.WaitOne(5000));
+                // The game's channel filter travels on its own connection: send until it has landed.
+                for (int i = 0; i < 25 && !received.WaitOne(0); i++)
+                {
+                    Assert.True(console.Send("Game.PC", msg));
+                    received.WaitOne(200);
+                }
+                Assert.True(received.WaitOne(0));
                 Assert.Equal("reload", content);
             }
             finally
