@@ -93,6 +93,11 @@ namespace DRASANEX.GameTalkRouter
             lock (mLock)
             {
                 mListeners.Clear();
+                mRoot = new ChannelIndexedListeners();
+                mFiledNames.Clear();
+                mChannelFilters.Clear();
+                mBuffers.Clear();
+                mRepeatedSends.Clear();
             }
 
             ServerEventManager.Unregister(mServerEventHandler);
