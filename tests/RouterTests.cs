@@ -27,9 +27,12 @@ namespace GameTalk.Tests
         private readonly TcpServer mServer = new TcpServer();
         private readonly int mPort = FreePort();
         private readonly List<IDisposable> mCleanUp = new List<IDisposable>();
+        private readonly Dictionary<string, object> mSettings = new Dictionary<string, object>();
 
         public RouterTests()
         {
+            foreach (string setting in new[] { "Port", "UseNamedPipes", "ParseMessageContents", "LimitLogFileSize" })
+                mSettings[setting] = RegistrySettings.GetValue(setting);
             Configuration.Instance.SetGameTalkServerPortNum(mPort);
             Configuration.Instance.UseNamedPipes = true;
             Configuration.Instance.SetLoggingLevel(LoggingLevel.META_DATA);
@@ -42,8 +45,8 @@ namespace GameTalk.Tests
             foreach (IDisposable disposable in mCleanUp)
                 disposable.Dispose();
             mServer.Stop();
-            Configuration.Instance.SetLoggingLevel(LoggingLevel.META_DATA);
-            Configuration.Instance.SetLimitOnLogFileSize(false);
+            foreach (KeyValuePair<string, object> setting in mSettings)
+                RegistrySettings.SetValue(setting.Key, setting.Value);
         }
 
         [Fact]

@@ -60,6 +60,7 @@ namespace DRASANEX.GameTalkRouter
 
         public void Dispose()
         {
+            GC.SuppressFinalize(this);
             ServerEventManager.LoggerUnregister(mLoggerEventHandler);
             lock (this)
             {

@@ -100,8 +100,20 @@ namespace DRASANEX.GameTalkRouter
         /// </summary>
         public void Dispose()
         {
+            GC.SuppressFinalize(this);
             ServerEventManager.LoggerUnregister(mLoggerEventHandler);
             mActive = false;
+
+            // A connection thread parked in WaitForConnection returns only when a client connects.
+            foreach (string pipeName in new string[] { NamedPipes.kGameTalkTraffic, NamedPipes.kGameTalkConnections, NamedPipes.kGameTalkMisc })
+            {
+                try
+                {
+                    using (NamedPipeClientStream wakeUp = new NamedPipeClientStream(".", pipeName, PipeDirection.InOut))
+                        wakeUp.Connect(100);
+                }
+                catch { }
+            }
 
             try
             {
@@ -206,7 +218,8 @@ namespace DRASANEX.GameTalkRouter
                             }
                             // The field is replaced outside any lock, so later locks use the new
                             // instance.
-                            mTrafficPipeServer = new NamedPipeServerStream("GameTalkTraffic", System.IO.Pipes.PipeDirection.InOut);
+                            if (mActive)
+                                mTrafficPipeServer = new NamedPipeServerStream("GameTalkTraffic", System.IO.Pipes.PipeDirection.InOut);
                         }
                         Thread.Sleep(100);
                         lock (mTrafficPipeServer)
@@ -265,7 +278,8 @@ namespace DRASANEX.GameTalkRouter
                             catch
                             {
                             }
-                            mConnectionPipeServer = new NamedPipeServerStream("GameTalkConnection", System.IO.Pipes.PipeDirection.InOut);
+                            if (mActive)
+                                mConnectionPipeServer = new NamedPipeServerStream("GameTalkConnection", System.IO.Pipes.PipeDirection.InOut);
                         }
                         Thread.Sleep(100);
                         lock (mConnectionPipeServer)
@@ -324,7 +338,8 @@ namespace DRASANEX.GameTalkRouter
                             catch
                             {
                             }
-                            mMiscPipeServer = new NamedPipeServerStream("GameTalkMisc", System.IO.Pipes.PipeDirection.InOut);
+                            if (mActive)
+                                mMiscPipeServer = new NamedPipeServerStream("GameTalkMisc", System.IO.Pipes.PipeDirection.InOut);
                         }
                         Thread.Sleep(100);
                         lock (mMiscPipeServer)
