@@ -25,7 +25,7 @@ namespace GameTalk.Tests
         private static int sNextPort = new Random().Next(100);
 
         private readonly TcpServer mServer = new TcpServer();
-        private readonly int mPort = FreePort();
+        private int mPort;
         private readonly List<IDisposable> mCleanUp = new List<IDisposable>();
         private readonly Dictionary<string, object> mSettings = new Dictionary<string, object>();
 
@@ -33,10 +33,23 @@ namespace GameTalk.Tests
         {
             foreach (string setting in new[] { "Port", "UseNamedPipes", "ParseMessageContents", "LimitLogFileSize" })
                 mSettings[setting] = RegistrySettings.GetValue(setting);
-            Configuration.Instance.SetGameTalkServerPortNum(mPort);
             Configuration.Instance.UseNamedPipes = true;
             Configuration.Instance.SetLoggingLevel(LoggingLevel.META_DATA);
-            mServer.Start();
+            // A port found free can be taken before the server binds it: then take the next one.
+            for (int attempt = 0; ; attempt++)
+            {
+                mPort = FreePort();
+                Configuration.Instance.SetGameTalkServerPortNum(mPort);
+                try
+                {
+                    mServer.Start();
+                    break;
+                }
+                catch (SocketException) when (attempt < 5)
+                {
+                    mServer.Stop();
+                }
+            }
             Assert.Equal(mPort, mServer.Port);
         }
 
@@ -71,20 +84,25 @@ namespace GameTalk.Tests
         [Fact]
         public void ChannelFiltersLimitDelivery()
         {
-            Probe receiver = Client("Receiver", "Score"), sender = Client("Sender");
+            Probe sender = Client("Sender");
+            using (RawClient receiver = new RawClient(mPort))
+            {
+                receiver.Send("initialize", Encoding.ASCII.GetBytes("Receiver"));
+                receiver.Command(GameTalkMessage.ClientServerMessages.AddChannelFilter, "Score");
+                receiver.Command(GameTalkMessage.ClientServerMessages.AddChannelFilter, GameTalkMessage.sServerMessageID);
+                receiver.Barrier();
 
-            foreach (string channel in new[] { "Score.Goal", "Scoreboard", "Other", "Score" })
-                sender.Send("Receiver", Numbered(channel, 1));
-            receiver.WaitFor(m => m.ChannelId == "Score");
-            Assert.Equal(new[] { "Score.Goal", "Score" }, receiver.Received().Where(m => m.ChannelId != GameTalkMessage.sServerMessageID).Select(m => m.ChannelId));
+                foreach (string channel in new[] { "Score.Goal", "Scoreboard", "Other", "Score" })
+                    sender.Send("Receiver", Numbered(channel, 1));
+                Assert.Equal(new[] { "Score.Goal", "Score" }, receiver.ReadUntil("Score"));
 
-            receiver.UnregisterMessageHandler(receiver.Handlers["Score"]);
-            receiver.Listen("Marker");
-            receiver.Barrier();
-            sender.Send("Receiver", Numbered("Score", 2));
-            sender.Send("Receiver", Numbered("Marker", 3));
-            receiver.WaitFor(m => m.ChannelId == "Marker");
-            Assert.Equal("1", receiver.Numbers("Score"));
+                receiver.Command(GameTalkMessage.ClientServerMessages.RemoveChannelFilter, "Score");
+                receiver.Command(GameTalkMessage.ClientServerMessages.AddChannelFilter, "Marker");
+                receiver.Barrier();
+                sender.Send("Receiver", Numbered("Score", 2));
+                sender.Send("Receiver", Numbered("Marker", 3));
+                Assert.Equal(new[] { "Marker" }, receiver.ReadUntil("Marker"));
+            }
         }
 
         [Fact]
@@ -341,7 +359,6 @@ namespace GameTalk.Tests
         /// </summary>
         private class Probe : GameTalkInstance, IDisposable
         {
-            public readonly Dictionary<string, MessageReceivedDelegate> Handlers = new Dictionary<string, MessageReceivedDelegate>();
             private readonly List<GameTalkMessage> mReceived = new List<GameTalkMessage>();
 
             public Probe(string name, int port, string[] channels)
@@ -358,8 +375,7 @@ namespace GameTalk.Tests
             public void Listen(string channel)
             {
                 // The handler names its channel so each is a delegate of its own to GameTalkInstance.
-                Handlers[channel] = message => Record(channel, message);
-                RegisterMessageHandler(Handlers[channel], channel);
+                RegisterMessageHandler(message => Record(channel, message), channel);
             }
 
             private void Record(string channel, GameTalkMessage message)
@@ -414,7 +430,15 @@ namespace GameTalk.Tests
 
             public void Dispose()
             {
-                Shutdown();
+                try
+                {
+                    Shutdown();
+                }
+                catch (ObjectDisposedException)
+                {
+                    // The client's Close can race its own reader, which closes the socket once the
+                    // server has ended the connection.
+                }
             }
         }
 
@@ -454,6 +478,41 @@ namespace GameTalk.Tests
             {
                 BinaryReader reader = new BinaryReader(mTcpClient.GetStream());
                 return new GameTalkMessage(reader.ReadBytes(reader.ReadInt32()));
+            }
+
+            public void Command(GameTalkMessage.ClientServerMessages command, string content)
+            {
+                GameTalkMessage message = new GameTalkMessage(GameTalkMessage.sClientMessageID);
+                message.AddKeyContent(command.ToString(), content);
+                Send(GameTalkMessage.sGameTalkServerID, message.GetBuffer());
+            }
+
+            /// <summary>
+            /// Returns once the server answered a version request (needs the "Server Message" filter).
+            /// </summary>
+            public void Barrier()
+            {
+                Command(GameTalkMessage.ClientServerMessages.VersionRequest, "");
+                GameTalkMessage message;
+                do
+                    message = Read();
+                while ((message.ChannelId != GameTalkMessage.sServerMessageID) || (message.GetKey(0) != GameTalkMessage.ClientServerMessages.VersionResponse.ToString()));
+            }
+
+            /// <summary>
+            /// The channels of the messages read up to one on the given channel, server notices left out.
+            /// </summary>
+            public List<string> ReadUntil(string channel)
+            {
+                List<string> channels = new List<string>();
+                do
+                {
+                    string read = Read().ChannelId;
+                    if (read != GameTalkMessage.sServerMessageID)
+                        channels.Add(read);
+                }
+                while (channels.LastOrDefault() != channel);
+                return channels;
             }
 
             public void Dispose()
