@@ -109,9 +109,16 @@ namespace DRASANEX.GameTalk
 				if (Client.Connected)
 				{
 					// Using shutdown/disconnect(true)/close. We have been unable to find another way to fully close the socket connectivity without this.
-					Client.Shutdown(SocketShutdown.Both);
-					Client.Disconnect(true);
-					Client.Close();
+					try
+					{
+						Client.Shutdown(SocketShutdown.Both);
+						Client.Disconnect(true);
+						Client.Close();
+					}
+					catch (ObjectDisposedException)
+					{
+						// The reader closed the socket as the server ended the connection.
+					}
 				}
 				// Each thread gets 50 ms to finish after being woken. After that it is aborted, so
 				// callbacks may be cut off during Close.
