@@ -1,0 +1,135 @@
+using System;
+using System.Collections.Generic;
+using System.Reflection;
+using System.Runtime.Serialization;
+using System.Windows.Forms;
+using DRASANEX.GameTalkMessages;
+using DRASANEX.GameTalkViewer;
+using Xunit;
+using Viewer = DRASANEX.GameTalkViewer.GameTalkViewer;
+
+namespace GameTalk.Tests
+{
+    /// <summary>
+    /// The monitor (010). The list views need an X display (Xvfb under .ci/run).
+    /// </summary>
+    public class ViewerTests
+    {
+        private const BindingFlags Private = BindingFlags.NonPublic | BindingFlags.Instance;
+
+        /// <summary>
+        /// The form without its constructor (which stores settings and starts a log reader), given
+        /// only the lists its log parsers fill.
+        /// </summary>
+        private static Viewer NewViewer()
+        {
+            Viewer viewer = (Viewer)FormatterServices.GetUninitializedObject(typeof(Viewer));
+            GC.SuppressFinalize(viewer);
+            Set(viewer, "mListViewConnections", new ListView());
+            Set(viewer, "mListViewMessages", new ListView());
+            Set(viewer, "mListViewItems", new List<ListViewItem>());
+            Set(viewer, "mReceivedChannels", new List<string>());
+            Set(viewer, "mChannelsToIgnore", new List<string>());
+            Set(viewer, "mServerIsAtLeast2_8_0", true);
+            return viewer;
+        }
+
+        private static void Set(object target, string field, object value)
+        {
+            typeof(Viewer).GetField(field, Private).SetValue(target, value);
+        }
+
+        private static object Get(object target, string field)
+        {
+            return typeof(Viewer).GetField(field, Private).GetValue(target);
+        }
+
+        private static object Call(object target, string method, params object[] args)
+        {
+            Type[] types = Array.ConvertAll(args, a => a.GetType());
+            return typeof(Viewer).GetMethod(method, Private, null, types, null).Invoke(target, args);
+        }
+
+        private static string[] Row(ListViewItem item)
+        {
+            List<string> cells = new List<string>();
+            foreach (ListViewItem.ListViewSubItem subItem in item.SubItems)
+                cells.Add(subItem.Text);
+            return cells.ToArray();
+        }
+
+        [Fact]
+        public void ConnectionLines_ListClientsWithNamesAndDropDisconnected()
+        {
+            Viewer viewer = NewViewer();
+            ListView connections = (ListView)Get(viewer, "mListViewConnections");
+
+            Call(viewer, "ProcessConnections", "Connection: 127.0.0.1:50001\r\nConnection: 127.0.0.1:50002\r\n" +
+                                               "TargetName: 127.0.0.1:50001:Game.PC:pc:2.8.0.0\r\nTargetName: 127.0.0.1:50002:Tool\r\n");
+            Assert.Equal(new[] { "127.0.0.1:50001", "Game.PC", "pc", "2.8.0.0" }, Row(connections.Items[0]));
+            Assert.Equal(new[] { "127.0.0.1:50002", "Tool", "<platform>", "<version>" }, Row(connections.Items[1]));
+
+            // A disconnection followed by another line in the same batch.
+            Call(viewer, "ProcessConnections", "Disconnection: 127.0.0.1:50002\r\nConnection: 127.0.0.1:50003\r\n");
+            Assert.Equal(new[] { "127.0.0.1:50001", "127.0.0.1:50003" }, new[] { connections.Items[0].Text, connections.Items[1].Text });
+            Assert.Equal(2, connections.Items.Count);
+        }
+
+        [Fact]
+        public void TrafficLines_ShowDirectionSenderTargetChannelMessage_AndFilteredChannelsHide()
+        {
+            Viewer viewer = NewViewer();
+            ListView messages = (ListView)Get(viewer, "mListViewMessages");
+
+            Call(viewer, "ProcessTraffic", "MessageReceived: Game.PC:Tool:Chat.Lobby:Score: 42\n" +
+                                           "MessageSent: GameTalkServer:Game.PC:PING:\nComment: not traffic\n");
+            Assert.Equal(2, messages.Items.Count);
+            Assert.Equal(new[] { "Received", "Game.PC", "Tool", "Chat.Lobby", "Score: 42" }, Row(messages.Items[0]));
+            Assert.Equal(new[] { "Sent", "GameTalkServer", "Game.PC", "PING" }, Row(messages.Items[1]));
+
+            // Ticking a channel in Filter Channels hides its rows; unticking brings them back.
+            MenuItem lobby = new MenuItem("Chat.Lobby");
+            Call(viewer, "UpdateFilteredChannels", lobby, EventArgs.Empty);
+            Assert.Equal(new[] { "PING" }, new[] { messages.Items[0].SubItems[3].Text });
+            Assert.Equal(1, messages.Items.Count);
+            Call(viewer, "UpdateFilteredChannels", lobby, EventArgs.Empty);
+            Assert.Equal(2, messages.Items.Count);
+        }
+
+        [Fact]
+        public void TargetManager_AddLookupUpdateRemove_AsTheDialogCallsIt()
+        {
+            // Mono's registry gives subkey names back in lower case.
+            string name = "viewertest" + Guid.NewGuid().ToString("N").Substring(0, 8);
+            TargetManager manager = TargetManager.Instance;
+            try
+            {
+                manager.Initialize();
+                manager.Add(name, "pc", "localhost", "", TargetManager.DEFAULT_PORT, false);
+                Assert.Contains(name, manager.TargetNames);
+                Target stored = Configuration.Instance.GetRegisteredTarget(name, -1);
+                Assert.Equal(new object[] { "pc", "localhost", TargetManager.DEFAULT_PORT },
+                             new object[] { stored.Platform, stored.DnsName, stored.Port });
+
+                // Lookup IP Address, then Update; the dialog reloads from the registry.
+                string ipAddress = manager.GetIpAddress(name, "localhost", "pc");
+                Assert.Equal("127.0.0.1", ipAddress);
+                Assert.False(manager.ContainsTarget(name.ToLower(), ipAddress, TargetManager.DEFAULT_PORT));
+                manager.Update(name, "pc", "localhost", ipAddress, TargetManager.DEFAULT_PORT, true);
+                manager.Initialize();
+                Assert.True(manager.ContainsTarget(name.ToLower(), ipAddress, TargetManager.DEFAULT_PORT));
+                Assert.False(manager.ContainsTarget(name.ToLower(), ipAddress, 4600));
+
+                manager.Remove(name);
+                manager.Initialize();
+                Assert.DoesNotContain(name, manager.TargetNames);
+                Assert.Null(Configuration.Instance.GetRegisteredTarget(name, -1));
+                Assert.Null(manager.GetIpAddress(name, "", "pc"));
+            }
+            finally
+            {
+                manager.Remove(name);
+            }
+        }
+    }
+}
