@@ -2,11 +2,18 @@ using System;
 using System.Collections.Generic;
 using System.Reflection;
 using System.Runtime.Serialization;
+using System.Text;
+using System.Threading;
 using System.Windows.Forms;
 using DRASANEX.GameTalkMessages;
+using DRASANEX.GameTalkRouter;
 using DRASANEX.GameTalkViewer;
 using Xunit;
 using Viewer = DRASANEX.GameTalkViewer.GameTalkViewer;
+
+// The parts share process-wide state: the registry settings, the static ServerEventManager and
+// the pipe names. Test classes therefore run one after another.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
 
 namespace GameTalk.Tests
 {
@@ -130,6 +137,57 @@ namespace GameTalk.Tests
             {
                 manager.Remove(name);
             }
+        }
+
+        /// <summary>
+        /// The server's pipe logger (internal to the router), as its TcpServer makes it.
+        /// </summary>
+        private static IDisposable NewPipesLogger()
+        {
+            Type loggerType = typeof(ServerEventManager).Assembly.GetType("DRASANEX.GameTalkRouter.NamedPipesLogger");
+            return (IDisposable)Activator.CreateInstance(loggerType, true);
+        }
+
+        private static bool WaitFor(Func<bool> condition)
+        {
+            for (int i = 0; i < 200 && !condition(); i++)
+                Thread.Sleep(50);
+            return condition();
+        }
+
+        [Fact]
+        public void NamedPipesReader_WaitsForTheServersLogger_ThenHandsOnEachPipesLines()
+        {
+            StringBuilder connections = new StringBuilder();
+            StringBuilder misc = new StringBuilder();
+            StringBuilder traffic = new StringBuilder();
+            Func<StringBuilder, string> read = sb => { lock (sb) return sb.ToString(); };
+
+            // The reader starts while the server is away.
+            NamedPipesReader reader = new NamedPipesReader(null,
+                                                           text => { lock (misc) misc.Append(text); },
+                                                           text => { lock (connections) connections.Append(text); },
+                                                           text => { lock (traffic) traffic.Append(text); return false; });
+            IDisposable logger = null;
+            try
+            {
+                Thread.Sleep(1000);
+                logger = NewPipesLogger();
+                ServerEventManager.LoggingSend(this, new LoggingEventArgs(LoggingEventType.LogConnection, "127.0.0.1:50001"));
+                ServerEventManager.LoggingSend(this, new LoggingEventArgs(LoggingEventType.LogComment, "first"));
+                ServerEventManager.LoggingSend(this, new LoggingEventArgs(LoggingEventType.LogHiddenMessage, "hidden"));
+                Assert.True(WaitFor(() => read(connections) == "Connection: 127.0.0.1:50001" + Environment.NewLine));
+                Assert.True(WaitFor(() => read(traffic) == "DoNotDisplay: hidden" + Environment.NewLine));
+                Assert.True(WaitFor(() => read(misc).EndsWith(" first" + Environment.NewLine)));
+                Assert.StartsWith("Comment: At ", read(misc));
+            }
+            finally
+            {
+                reader.Active = false;
+                if (logger != null)
+                    logger.Dispose();
+            }
+            Assert.True(WaitFor(() => !reader.ThreadsAlive));
         }
     }
 }
