@@ -11,10 +11,6 @@ using DRASANEX.GameTalkViewer;
 using Xunit;
 using Viewer = DRASANEX.GameTalkViewer.GameTalkViewer;
 
-// The parts share process-wide state: the registry settings, the static ServerEventManager and
-// the pipe names. Test classes therefore run one after another.
-[assembly: CollectionBehavior(DisableTestParallelization = true)]
-
 namespace GameTalk.Tests
 {
     /// <summary>
@@ -139,15 +135,6 @@ namespace GameTalk.Tests
             }
         }
 
-        /// <summary>
-        /// The server's pipe logger (internal to the router), as its TcpServer makes it.
-        /// </summary>
-        private static IDisposable NewPipesLogger()
-        {
-            Type loggerType = typeof(ServerEventManager).Assembly.GetType("DRASANEX.GameTalkRouter.NamedPipesLogger");
-            return (IDisposable)Activator.CreateInstance(loggerType, true);
-        }
-
         private static bool WaitFor(Func<bool> condition)
         {
             for (int i = 0; i < 200 && !condition(); i++)
@@ -168,11 +155,11 @@ namespace GameTalk.Tests
                                                            text => { lock (misc) misc.Append(text); },
                                                            text => { lock (connections) connections.Append(text); },
                                                            text => { lock (traffic) traffic.Append(text); return false; });
-            IDisposable logger = null;
+            NamedPipesLogger logger = null;
             try
             {
                 Thread.Sleep(1000);
-                logger = NewPipesLogger();
+                logger = new NamedPipesLogger();
                 ServerEventManager.LoggingSend(this, new LoggingEventArgs(LoggingEventType.LogConnection, "127.0.0.1:50001"));
                 ServerEventManager.LoggingSend(this, new LoggingEventArgs(LoggingEventType.LogComment, "first"));
                 ServerEventManager.LoggingSend(this, new LoggingEventArgs(LoggingEventType.LogHiddenMessage, "hidden"));
