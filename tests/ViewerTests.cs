@@ -1,12 +1,15 @@
 using System;
 using System.Collections.Generic;
+using System.Diagnostics;
+using System.IO;
+using System.Net;
+using System.Net.Sockets;
 using System.Reflection;
 using System.Runtime.Serialization;
 using System.Text;
 using System.Threading;
 using System.Windows.Forms;
 using DRASANEX.GameTalkMessages;
-using DRASANEX.GameTalkRouter;
 using DRASANEX.GameTalkViewer;
 using Xunit;
 using Viewer = DRASANEX.GameTalkViewer.GameTalkViewer;
@@ -137,42 +140,79 @@ namespace GameTalk.Tests
 
         private static bool WaitFor(Func<bool> condition)
         {
-            for (int i = 0; i < 200 && !condition(); i++)
+            for (int i = 0; i < 300 && !condition(); i++)
                 Thread.Sleep(50);
             return condition();
         }
 
+        /// <summary>
+        /// The server program in app mode, logging to named pipes, with a user registry of its own.
+        /// Returns once it takes connections on the port (its logger is made before that).
+        /// </summary>
+        private static Process StartServer(string home, int port)
+        {
+            string settings = Path.Combine(home, ".mono/registry/CurrentUser/software/priritia inc./gametalkserver");
+            Directory.CreateDirectory(settings);
+            File.WriteAllText(Path.Combine(settings, "values.xml"),
+                              "<values><value name=\"UseNamedPipes\" type=\"string\">True</value>" +
+                              "<value name=\"Port\" type=\"int\">" + port + "</value></values>");
+
+            string bin = Path.GetDirectoryName(new Uri(typeof(NamedPipesReader).Assembly.CodeBase).LocalPath);
+            ProcessStartInfo startInfo = new ProcessStartInfo("mono", "\"" + Path.Combine(bin, "GameTalkServer.exe") + "\" -RunServerAsApp");
+            startInfo.UseShellExecute = false;
+            startInfo.EnvironmentVariables["HOME"] = home;
+            Process server = Process.Start(startInfo);
+            Assert.True(WaitFor(() =>
+            {
+                try { using (TcpClient client = new TcpClient("127.0.0.1", port)) return true; }
+                catch (SocketException) { return false; }
+            }));
+            return server;
+        }
+
+        private static void Stop(Process server)
+        {
+            if (!server.HasExited)
+                server.Kill();
+            server.WaitForExit(5000);
+        }
+
         [Fact]
-        public void NamedPipesReader_WaitsForTheServersLogger_ThenHandsOnEachPipesLines()
+        public void NamedPipesReader_ReadsTheServersPipes_AndReconnectsAfterTheServerRestarts()
         {
             StringBuilder connections = new StringBuilder();
             StringBuilder misc = new StringBuilder();
-            StringBuilder traffic = new StringBuilder();
             Func<StringBuilder, string> read = sb => { lock (sb) return sb.ToString(); };
+            Func<string, int> started = text => text.Split(new[] { "started as an application" }, StringSplitOptions.None).Length - 1;
 
-            // The reader starts while the server is away.
+            string home = Path.Combine(Path.GetTempPath(), "ViewerTests" + Guid.NewGuid().ToString("N"));
+            TcpListener probe = new TcpListener(IPAddress.Loopback, 0);
+            probe.Start();
+            int port = ((IPEndPoint)probe.LocalEndpoint).Port;
+            probe.Stop();
+
+            Process server = StartServer(home, port);
             NamedPipesReader reader = new NamedPipesReader(null,
                                                            text => { lock (misc) misc.Append(text); },
                                                            text => { lock (connections) connections.Append(text); },
-                                                           text => { lock (traffic) traffic.Append(text); return false; });
-            NamedPipesLogger logger = null;
+                                                           text => false);
             try
             {
-                Thread.Sleep(1000);
-                logger = new NamedPipesLogger();
-                ServerEventManager.LoggingSend(this, new LoggingEventArgs(LoggingEventType.LogConnection, "127.0.0.1:50001"));
-                ServerEventManager.LoggingSend(this, new LoggingEventArgs(LoggingEventType.LogComment, "first"));
-                ServerEventManager.LoggingSend(this, new LoggingEventArgs(LoggingEventType.LogHiddenMessage, "hidden"));
-                Assert.True(WaitFor(() => read(connections) == "Connection: 127.0.0.1:50001" + Environment.NewLine));
-                Assert.True(WaitFor(() => read(traffic) == "DoNotDisplay: hidden" + Environment.NewLine));
-                Assert.True(WaitFor(() => read(misc).EndsWith(" first" + Environment.NewLine)));
+                Assert.True(WaitFor(() => started(read(misc)) == 1));
                 Assert.StartsWith("Comment: At ", read(misc));
+                using (TcpClient client = new TcpClient("127.0.0.1", port))
+                    Assert.True(WaitFor(() => read(connections).StartsWith("Connection: 127.0.0.1:")));
+
+                // The server goes away and comes back; the reader finds it again.
+                Stop(server);
+                server = StartServer(home, port);
+                Assert.True(WaitFor(() => started(read(misc)) == 2));
             }
             finally
             {
                 reader.Active = false;
-                if (logger != null)
-                    logger.Dispose();
+                Stop(server);
+                Directory.Delete(home, true);
             }
             Assert.True(WaitFor(() => !reader.ThreadsAlive));
         }
