@@ -218,8 +218,11 @@ namespace DRASANEX.GameTalkRouter
                             }
                             // The field is replaced outside any lock, so later locks use the new
                             // instance.
-                            if (mActive)
-                                mTrafficPipeServer = new NamedPipeServerStream("GameTalkTraffic", System.IO.Pipes.PipeDirection.InOut);
+                            mTrafficPipeServer = new NamedPipeServerStream("GameTalkTraffic", System.IO.Pipes.PipeDirection.InOut);
+                            // Dispose clears mActive before it closes the servers, so a replacement
+                            // made after that is closed here.
+                            if (!mActive)
+                                mTrafficPipeServer.Close();
                         }
                         Thread.Sleep(100);
                         lock (mTrafficPipeServer)
@@ -278,8 +281,11 @@ namespace DRASANEX.GameTalkRouter
                             catch
                             {
                             }
-                            if (mActive)
-                                mConnectionPipeServer = new NamedPipeServerStream("GameTalkConnection", System.IO.Pipes.PipeDirection.InOut);
+                            mConnectionPipeServer = new NamedPipeServerStream("GameTalkConnection", System.IO.Pipes.PipeDirection.InOut);
+                            // Dispose clears mActive before it closes the servers, so a replacement
+                            // made after that is closed here.
+                            if (!mActive)
+                                mConnectionPipeServer.Close();
                         }
                         Thread.Sleep(100);
                         lock (mConnectionPipeServer)
@@ -338,8 +344,11 @@ namespace DRASANEX.GameTalkRouter
                             catch
                             {
                             }
-                            if (mActive)
-                                mMiscPipeServer = new NamedPipeServerStream("GameTalkMisc", System.IO.Pipes.PipeDirection.InOut);
+                            mMiscPipeServer = new NamedPipeServerStream("GameTalkMisc", System.IO.Pipes.PipeDirection.InOut);
+                            // Dispose clears mActive before it closes the servers, so a replacement
+                            // made after that is closed here.
+                            if (!mActive)
+                                mMiscPipeServer.Close();
                         }
                         Thread.Sleep(100);
                         lock (mMiscPipeServer)
@@ -689,7 +698,7 @@ namespace DRASANEX.GameTalkRouter
         private Thread mMiscWriterConnectionsThread = null;
         private Thread mMiscWriterThread = null;
 
-        private bool mActive = true;
+        private volatile bool mActive = true;
 
         private StringBuilder mMiscLog = new StringBuilder();
         private StringBuilder mConnectionsLog = new StringBuilder();
