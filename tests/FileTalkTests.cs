@@ -24,6 +24,7 @@ namespace GameTalk.Tests
     {
         public TcpServer Server;
         public string Root;
+        private object mOldPort = RegistrySettings.GetValue("Port");
 
         public FileTalkFixture()
         {
@@ -63,6 +64,7 @@ namespace GameTalk.Tests
             }
             catch (ObjectDisposedException) { }   // as in Game.Dispose
             Server.Stop();
+            RegistrySettings.SetValue("Port", mOldPort);
             Directory.Delete(Root, true);
         }
     }

@@ -132,6 +132,7 @@ namespace GameTalk.Tests
         [Fact]
         public void GameTalkConfigWritesTheStoredPortAndKeepsAnUnchangedFile()
         {
+            object oldPort = RegistrySettings.GetValue("Port");
             Configuration.Instance.SetGameTalkServerPortNum(19876);
             string file = Path.Combine(Path.GetTempPath(), Guid.NewGuid() + ".h");
             try
@@ -150,7 +151,7 @@ namespace GameTalk.Tests
             finally
             {
                 File.Delete(file);
-                RegistrySettings.SetValue("Port", null);
+                RegistrySettings.SetValue("Port", oldPort);
             }
         }
     }

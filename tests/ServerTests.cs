@@ -24,7 +24,7 @@ namespace GameTalk.Tests
             probe.Start();
             int port = ((IPEndPoint)probe.LocalEndpoint).Port;
             probe.Stop();
-            object oldPort = RegistrySettings.GetValue("Port");
+            object oldPort = RegistrySettings.GetValue("Port"), oldVersion = RegistrySettings.GetValue("Version");
             Configuration.Instance.SetGameTalkServerPortNum(port);
             RegistrySettings.SetValue("Version", null);
 
@@ -59,12 +59,14 @@ namespace GameTalk.Tests
                 if (game != null) game.Shutdown();
                 server.End();
                 RegistrySettings.SetValue("Port", oldPort);
+                RegistrySettings.SetValue("Version", oldVersion);
             }
         }
 
         [Fact]
         public void NetworkCheckSettingReadsBackAsSet()
         {
+            object old = RegistrySettings.GetValue("CheckNetworkConnectivity");
             Configuration.Instance.SetCheckNetworkConnectivity(true);
             try
             {
@@ -72,7 +74,7 @@ namespace GameTalk.Tests
             }
             finally
             {
-                RegistrySettings.SetValue("CheckNetworkConnectivity", null);
+                RegistrySettings.SetValue("CheckNetworkConnectivity", old);
             }
         }
     }
