@@ -43,6 +43,10 @@ namespace GameTalk.Tests
             Assert.Equal(1.5f, back.GetContent("Float"));
             Assert.Equal(new[] { 0.25, -2.0 }, back.GetContent("Doubles"));
             Assert.Equal("v", ((GameTalkMessage)back.GetContent("Inner")).GetContentAsString(0));
+
+            GameTalkMessage score = new GameTalkMessage("Fifa");
+            score.Add("Score", 42);
+            Assert.Equal("Fifa [(Score) (42)]", string.Format("{0}", score));
         }
 
         [Fact]
@@ -106,10 +110,28 @@ namespace GameTalk.Tests
                 Assert.Equal(new byte[] { 0, 0, 0 }, new ArraySegment<byte>(bytes, 1, 3));
                 Assert.Equal(0, bytes[bytes.Length - 1]);
 
+                // a console leaves its padding uninitialised: it is skipped byte by byte
+                bytes[1] = bytes[2] = bytes[3] = 0xCD;
                 PlatformBinaryReader r = new PlatformBinaryReader(bigEndian, new MemoryStream(bytes));
                 r.ReadPadding(1);
                 Assert.Equal(0x01020304, r.ReadInt32());
                 Assert.Equal("abcd", r.ReadString());
+            }
+        }
+
+        [Fact]
+        public void RegisteredTargetIsFoundByTheNameItWasStoredUnder()
+        {
+            string name = "Game.PS3" + Guid.NewGuid().ToString("N").Substring(0, 8);
+            Assert.True(Configuration.Instance.AddOrUpdateRegisteredTarget(new Target(name, "PS3", "", "127.0.0.1", false, 9876)));
+            try
+            {
+                Target target = Configuration.Instance.GetRegisteredTarget(name, 9876);
+                Assert.Equal("PS3", target.Platform);
+            }
+            finally
+            {
+                RegistrySettings.RegistryKeyArea.DeleteSubKeyTree(@"Software\PririTia Inc.\GameTalkServer\" + name);
             }
         }
 

@@ -1734,7 +1734,7 @@ namespace DRASANEX.GameTalkMessages
         /// Return a human readable string of the content of this structure.
         /// </summary>
         /// <returns></returns>
-        public string ToString()
+        public override string ToString()
         {
             StringBuilder builder = new StringBuilder();
             builder.Append(ChannelId);

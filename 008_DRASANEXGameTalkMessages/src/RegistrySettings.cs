@@ -316,8 +316,8 @@ namespace DRASANEX.GameTalkMessages
         }
 
         /// <summary>
-        /// Matches the subkey name exactly and case-sensitively. Returns null when no subkey
-        /// matches or the matching one cannot be read.
+        /// Matches the subkey name case-insensitively, as registry key names are. Returns null when
+        /// no subkey matches or the matching one cannot be read.
         /// </summary>
         public static Target GetRegisteredTarget(string targetName, int defaultPort)
         {
@@ -332,7 +332,7 @@ namespace DRASANEX.GameTalkMessages
                 string[] subKeys = key.GetSubKeyNames();
                 foreach (string subKey in subKeys)
                 {
-                    if (subKey != targetName)
+                    if (!string.Equals(subKey, targetName, StringComparison.OrdinalIgnoreCase))
                         continue;
                     RegistryKey theKey = null;
                     try

@@ -28,7 +28,7 @@ namespace DRASANEX.FileTalk
         public void ReadPadding(long pad)
         {
             while (pad-- > 0)
-                mBinaryReader.Read();
+                mBinaryReader.ReadByte();
         }
 
         public void ReadAlignmentPadding(int alignment)
