@@ -246,6 +246,24 @@ namespace GameTalk.Tests
         }
 
         [Fact]
+        public void TargetStoredWhileTheServerRunsIsConnectedAndDroppedOnceRemoved()
+        {
+            int consolePort = FreePort();
+            string name = "kit" + consolePort;
+            RegistryTarget stored = new RegistryTarget(name);
+            mCleanUp.Add(stored);
+
+            // as the monitor's Target Manager stores it
+            Assert.True(Configuration.Instance.AddOrUpdateRegisteredTarget(new Target(name, "Console", "", "127.0.0.1", false, consolePort)));
+            using (FakeConsole console = new FakeConsole(consolePort))
+            {
+                Assert.True(console.Accepted);
+                stored.Dispose();
+                Assert.True(console.Closed());
+            }
+        }
+
+        [Fact]
         public void NamedPipesCarryConnectionAndTrafficLines()
         {
             using (PipeReader connections = new PipeReader(NamedPipes.kGameTalkConnections))
@@ -553,6 +571,14 @@ namespace GameTalk.Tests
                     message = new GameTalkMessage(reader.ReadBytes(reader.ReadInt32()));
                 while (message.ChannelId != channel);
                 return message;
+            }
+
+            public bool Closed()
+            {
+                mSocket.ReceiveTimeout = 5000;
+                byte[] buffer = new byte[4096];
+                while (mSocket.Receive(buffer) > 0) { }
+                return true;
             }
 
             public void Dispose()

@@ -100,6 +100,60 @@ namespace GameTalk.Tests
             Assert.Equal(1, messages.Items.Count);
             Call(viewer, "UpdateFilteredChannels", lobby, EventArgs.Empty);
             Assert.Equal(2, messages.Items.Count);
+
+            // Clear Logs empties the list for good: a filter change brings no row back.
+            Set(viewer, "mListViewMiscellanwousLog", new ListView());
+            Call(viewer, "ToolBar_ButtonClick", new ToolBar(), new ToolBarButtonClickEventArgs(new ToolBarButton("Clear Logs")));
+            Call(viewer, "UpdateFilteredChannels", lobby, EventArgs.Empty);
+            Assert.Empty(messages.Items);
+        }
+
+        [Fact]
+        public void FileReader_ARefreshRateTurnsItsTimerBackOn_AndItSeesTheServerRestartItsLogs()
+        {
+            int noClients = 0;
+            FileIOReader reader = new FileIOReader(null, () => { }, () => { }, () => false, clear => Interlocked.Increment(ref noClients),
+                                                   bytes => { }, bytes => { }, bytes => false);
+            System.Timers.Timer timer = (System.Timers.Timer)typeof(FileIOReader).GetField("mTimer", Private).GetValue(reader);
+            Viewer viewer = NewViewer();
+            MenuItem fast = new MenuItem("Fast"), never = new MenuItem("Never");
+            Set(viewer, "_ContextMenuRefreshRate", new ContextMenu(new[] { fast, never }));
+            Set(viewer, "mFileIOReader", reader);
+
+            Call(viewer, "SetTimer", never);
+            Assert.False(timer.Enabled);
+            Call(viewer, "SetTimer", fast);
+            Assert.True(timer.Enabled);
+
+            // The server deletes its misc file when it starts: the reader goes back to the start.
+            Call(viewer, "SetTimer", never);
+            Thread.Sleep(300);
+            string misc = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "GameTalkServer", "GameTalkServer.txt");
+            byte[] old = File.Exists(misc) ? File.ReadAllBytes(misc) : null;
+            noClients = 0;
+            File.WriteAllText(misc, "");
+            File.Delete(misc);
+            Assert.True(WaitFor(() => noClients > 0));
+            if (null != old)
+                File.WriteAllBytes(misc, old);
+        }
+
+        [Fact]
+        public void TargetManager_LeavesAnEmptyNameAlone()
+        {
+            // An empty name is the settings key itself: Add would overwrite the server's Port, Remove delete it.
+            object oldPort = RegistrySettings.GetValue("Port");
+            Configuration.Instance.SetGameTalkServerPortNum(23000);
+            try
+            {
+                TargetManager.Instance.Add("", "pc", "localhost", "", TargetManager.DEFAULT_PORT, false);
+                TargetManager.Instance.Remove("");
+                Assert.Equal(23000, Configuration.Instance.GetGameTalkServerPortNum());
+            }
+            finally
+            {
+                RegistrySettings.SetValue("Port", oldPort);
+            }
         }
 
         [Fact]

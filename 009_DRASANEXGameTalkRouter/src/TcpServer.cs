@@ -198,17 +198,25 @@ namespace DRASANEX.GameTalkRouter
         }
 
         /// <summary>
-        /// Keeps connecting the registered targets that have no live connection; once one connects
-        /// the messages queued for it are sent.
+        /// Reads the stored targets again each round, so that targets added, changed or removed in
+        /// the monitor take effect, and keeps connecting the registered targets that have no live
+        /// connection; once one connects the messages queued for it are sent.
         /// </summary>
         private void RegisteredTargetsThread()
         {
             while (mActive)
             {
+                Target[] stored = Configuration.Instance.GetRegisteredTargets(mPort);
+                foreach (Target target in stored)
+                    AddOrUpdateRegisteredTarget(target);
                 foreach (Listener listener in GetAllListeners())
                 {
                     RegisteredTcpSocket registeredTcpSocket = listener as RegisteredTcpSocket;
-                    if ((null == registeredTcpSocket) || !mActive || (registeredTcpSocket.ProcessDataFromWire && registeredTcpSocket.Connected))
+                    if (null == registeredTcpSocket)
+                        continue;
+                    if (!stored.Any(t => t.NameLowerCase == registeredTcpSocket.TargetNameLowerCase))
+                        registeredTcpSocket.IsMarkedForDeletion = true;
+                    if (!mActive || registeredTcpSocket.IsMarkedForDeletion || (registeredTcpSocket.ProcessDataFromWire && registeredTcpSocket.Connected))
                         continue;
                     try
                     {

@@ -90,7 +90,8 @@ namespace DRASANEX.GameTalkViewer
             mFileSystemWatcher.Filter = "GameTalkServer.txt";
             mFileSystemWatcher.NotifyFilter = 
                 NotifyFilters.FileName | NotifyFilters.LastWrite | NotifyFilters.CreationTime;
-            mFileSystemWatcher.Path = mPath;
+            // Under Mono a watcher on a path with the trailing separator raises no events.
+            mFileSystemWatcher.Path = mPath.TrimEnd('\\');
             mFileSystemWatcher.SynchronizingObject = mUIElementForThreading;
             mFileSystemWatcher.Deleted += new FileSystemEventHandler(FileSystemWatcher_Deleted);
             mFileSystemWatcher.Created += new FileSystemEventHandler(FileSystemWatcher_Created);

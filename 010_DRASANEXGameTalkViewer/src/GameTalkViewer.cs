@@ -1970,6 +1970,7 @@ namespace DRASANEX.GameTalkViewer
                 case "Clear Logs":
                     {
                         mListViewMessages.Items.Clear();
+                        mListViewItems.Clear();
                         // Messages are always cleared; the misc log only once it holds more than
                         // 500 items.
                         if (mListViewMiscellanwousLog.Items.Count > MAX_LIST_VIEW_ITEMS)
@@ -2065,6 +2066,9 @@ namespace DRASANEX.GameTalkViewer
             }
 
             menuItem.Checked = true;
+            // A rate turns the file reader's timer back on; Never turns it off below.
+            if (mFileIOReader != null)
+                mFileIOReader.TimerEnabled = true;
 
             // Now set the refresh rate to either:
             //   Fast, Medium, or Slow..

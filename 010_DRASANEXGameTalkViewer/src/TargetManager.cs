@@ -71,6 +71,9 @@ namespace DRASANEX.GameTalkViewer
 
         public void Add(string name, string platform, string dnsName, string ipAddress, int port, bool autoResolve)
         {
+            // An empty name would be the settings key itself.
+            if (String.IsNullOrEmpty(name))
+                return;
             Store(new Target(name, platform, dnsName, ipAddress, autoResolve, port));
         }
 
@@ -94,10 +97,12 @@ namespace DRASANEX.GameTalkViewer
         }
 
         /// <summary>
-        /// Deletes the target's subkey. A target that is not registered is ignored.
+        /// Deletes the target's subkey. A target that is not registered, or an empty name, is ignored.
         /// </summary>
         public void Remove(string name)
         {
+            if (String.IsNullOrEmpty(name))
+                return;
             RegistryKey key = null;
             try
             {
