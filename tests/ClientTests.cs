@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
+using System.Linq;
 using System.Net;
 using System.Net.Sockets;
 using System.Runtime.Serialization.Formatters.Binary;
@@ -131,30 +132,47 @@ namespace GameTalk.Tests
             }
         }
 
+        private static readonly string sBin = AppDomain.CurrentDomain.BaseDirectory;
+
+        /// <summary>
+        /// GametalkConsole run from the folder root, which holds only the console and the given
+        /// programs, with a machine registry of its own holding the given values, root as HOME
+        /// (the sc.exe stand-in keeps its services there) and the given PATH.
+        /// </summary>
+        private static ProcessStartInfo ConsoleIn(string root, string values, string path, params string[] programs)
+        {
+            string keyDir = Path.Combine(root, "reg", "LocalMachine", "software", "priritia inc.", "gametalkserver");
+            Directory.CreateDirectory(keyDir);
+            File.WriteAllText(Path.Combine(keyDir, "values.xml"), "<values>" + values + "</values>");
+            foreach (string file in new string[] { "GametalkConsole.exe", "DRASANEX.GameTalk.dll", "DRASANEX.GameTalkMessages.dll" }.Concat(programs))
+                File.Copy(Path.Combine(sBin, file), Path.Combine(root, file));
+
+            ProcessStartInfo info = new ProcessStartInfo("mono",
+                "\"" + Path.Combine(root, "GametalkConsole.exe") + "\" -c:Fifa -t:Game.PC -k:ConsoleCommand -s:reload");
+            info.UseShellExecute = false;
+            info.RedirectStandardOutput = true;
+            info.EnvironmentVariables["MONO_REGISTRY_PATH"] = Path.Combine(root, "reg");
+            info.EnvironmentVariables["HOME"] = root;
+            info.EnvironmentVariables["PATH"] = path;
+            return info;
+        }
+
+        private static string PortValue(int port)
+        {
+            return "<value name=\"Port\" type=\"int\">" + port + "</value>";
+        }
+
         [Fact]
         public void ConsoleSendsItsMessageAndShutsDown()
         {
             // The console reads the port from the machine registry; it gets its own registry
             // and a folder without server, monitor or sc.exe, so it starts nothing.
             string root = Path.Combine(Path.GetTempPath(), "console-" + Guid.NewGuid().ToString("N"));
-            string bin = AppDomain.CurrentDomain.BaseDirectory;
             using (FakeServer server = new FakeServer())
             {
                 try
                 {
-                    string keyDir = Path.Combine(root, "reg", "LocalMachine", "software", "priritia inc.", "gametalkserver");
-                    Directory.CreateDirectory(keyDir);
-                    File.WriteAllText(Path.Combine(keyDir, "values.xml"),
-                        "<values><value name=\"Port\" type=\"int\">" + server.Port + "</value></values>");
-                    foreach (string file in new string[] { "GametalkConsole.exe", "DRASANEX.GameTalk.dll", "DRASANEX.GameTalkMessages.dll" })
-                        File.Copy(Path.Combine(bin, file), Path.Combine(root, file));
-
-                    ProcessStartInfo info = new ProcessStartInfo("mono",
-                        "\"" + Path.Combine(root, "GametalkConsole.exe") + "\" -c:Fifa -t:Game.PC -k:ConsoleCommand -s:reload");
-                    info.UseShellExecute = false;
-                    info.RedirectStandardOutput = true;
-                    info.EnvironmentVariables["MONO_REGISTRY_PATH"] = Path.Combine(root, "reg");
-                    info.EnvironmentVariables["PATH"] = "/usr/bin:/bin";
+                    ProcessStartInfo info = ConsoleIn(root, PortValue(server.Port), "/usr/bin:/bin");
                     using (Process console = Process.Start(info))
                     {
                         server.Accept();
@@ -181,6 +199,55 @@ namespace GameTalk.Tests
                 {
                     Directory.Delete(root, true);
                 }
+            }
+        }
+
+        [Fact]
+        public void ConsoleCreatesAndStartsTheServiceAgainAfterItWasDeleted()
+        {
+            // A server has run as the service once (its Version is stored); the service was deleted
+            // since. The folder holds the server but no monitor; stubs/sc.exe is on PATH.
+            string root = Path.Combine(Path.GetTempPath(), "service-" + Guid.NewGuid().ToString("N"));
+            TcpListener probe = new TcpListener(IPAddress.Loopback, 0);
+            probe.Start();
+            int port = ((IPEndPoint)probe.LocalEndpoint).Port;
+            probe.Stop();
+            string stubs = Path.GetFullPath(Path.Combine(sBin, "..", "stubs"));
+            ProcessStartInfo info = ConsoleIn(root, PortValue(port) +
+                                              "<value name=\"Version\" type=\"string\">2.8.0.0</value>" +
+                                              "<value name=\"UseNamedPipes\" type=\"string\">True</value>",
+                                              stubs + ":/usr/bin:/bin",
+                                              "GameTalkServer.exe", "DRASANEX.GameTalkRouter.dll");
+            Func<string, Process> sc = arguments =>
+            {
+                ProcessStartInfo scInfo = new ProcessStartInfo(Path.Combine(stubs, "sc.exe"), arguments);
+                scInfo.UseShellExecute = false;
+                scInfo.RedirectStandardOutput = true;
+                foreach (string variable in new[] { "HOME", "PATH", "MONO_REGISTRY_PATH" })
+                    scInfo.EnvironmentVariables[variable] = info.EnvironmentVariables[variable];
+                Process process = Process.Start(scInfo);
+                process.StandardOutput.ReadToEnd();
+                process.WaitForExit();
+                return process;
+            };
+            try
+            {
+                Assert.Equal(0, sc("create GameServer binPath= " + Path.Combine(root, "GameTalkServer.exe")).ExitCode);
+                Assert.Equal(0, sc("delete GameServer").ExitCode);
+
+                using (Process console = Process.Start(info))
+                {
+                    console.StandardOutput.ReadToEnd();
+                    Assert.True(console.WaitForExit(20000));
+                }
+                using (TcpClient client = new TcpClient("127.0.0.1", port))
+                    Assert.True(client.Connected);
+                Assert.Equal(0, sc("stop GameServer").ExitCode);
+            }
+            finally
+            {
+                sc("delete GameServer");
+                Directory.Delete(root, true);
             }
         }
 

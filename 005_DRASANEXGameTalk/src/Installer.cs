@@ -50,7 +50,8 @@ namespace DRASANEX.GameTalk
 
         /// <summary>
         /// Starts the server unless a GameTalkServer process runs already: as an application, or
-        /// as the service GameServer (created first when the installed version is missing or older).
+        /// as the service GameServer (created first from the exe that Use32BitGameTalkServer names;
+        /// creating a service that is installed already fails harmlessly).
         /// Returns true when it started the server.
         /// </summary>
         public bool InstallServer(bool startServerAsApp, bool installUsbPlugin)
@@ -69,8 +70,7 @@ namespace DRASANEX.GameTalk
                 }
                 else
                 {
-                    if (IsInstalledVersionOlder())
-                        RunServiceControl("create " + ServiceName + " binPath= \"" + ServerPath + "\"");
+                    RunServiceControl("create " + ServiceName + " binPath= \"" + ServerPath + "\"");
                     RunServiceControl("start " + ServiceName);
                 }
 
@@ -102,16 +102,6 @@ namespace DRASANEX.GameTalk
             {
                 Trace.WriteLine("Exception: " + e.Message + Environment.NewLine + e.StackTrace);
             }
-        }
-
-        private bool IsInstalledVersionOlder()
-        {
-            string installed = Configuration.Instance.GetInstalledGameTalkVersion();
-            Version installedVersion;
-            if (installed == null || !Version.TryParse(installed, out installedVersion))
-                return true;
-
-            return installedVersion < Assembly.GetExecutingAssembly().GetName().Version;
         }
 
         private void InstallUsbPlugin()
