@@ -196,6 +196,23 @@ namespace GameTalk.Tests
         }
 
         [Fact]
+        public void BufferForATargetNotYetConnectedIsDeliveredWhenItStopsBuffering()
+        {
+            Probe sender = Client("Sender");
+            sender.StartBuffering("Late", 10, false);
+            sender.Send("Late", Numbered(kChat, 1));
+            sender.Send("Late", Numbered(kChat, 2));
+            sender.Barrier();
+
+            // the server's answers to Late are held too, so no barrier before it stops buffering
+            Probe late = new Probe("Late", mPort, new[] { kChat }, false);
+            mCleanUp.Add(late);
+            late.StopBuffering("Late", false);
+            late.WaitFor(m => (string)m.GetContent("n") == "2");
+            Assert.Equal("1 2", late.Numbers(kChat));
+        }
+
+        [Fact]
         public void RepeatedSendsRepeatUntilStopped()
         {
             Probe target = Client("Target", kChat), sender = Client("Sender");
@@ -379,7 +396,7 @@ namespace GameTalk.Tests
         {
             private readonly List<GameTalkMessage> mReceived = new List<GameTalkMessage>();
 
-            public Probe(string name, int port, string[] channels)
+            public Probe(string name, int port, string[] channels, bool barrier = true)
             {
                 mGameTalkConfig.AutoInstallGameTalkServer = false;
                 IPAddress = "127.0.0.1";
@@ -387,7 +404,8 @@ namespace GameTalk.Tests
                 Initialize(name);
                 foreach (string channel in channels.Concat(new[] { GameTalkMessage.sServerMessageID }))
                     Listen(channel);
-                Barrier();
+                if (barrier)
+                    Barrier();
             }
 
             public void Listen(string channel)

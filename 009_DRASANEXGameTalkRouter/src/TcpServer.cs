@@ -322,6 +322,12 @@ namespace DRASANEX.GameTalkRouter
             else
                 CollectFiledListeners(FindNode(e.ToTargetLowerArray, false), receivers);
 
+            // A buffer open for the target's name holds the message while no client of that name
+            // is connected; StopBuffering delivers it once one is.
+            MessageBuffer buffer;
+            if (mBuffers.TryGetValue(e.ToTargetLowerCase, out buffer) && !receivers.Any(l => l.TargetNameLowerCase == e.ToTargetLowerCase))
+                buffer.Hold(e.FromTarget, e.Message);
+
             foreach (Listener receiver in receivers)
             {
                 if (!ChannelFilterMatches(receiver, e.Message.ChannelId) || e.HasMessageBeenSent(receiver.UniqueName))
@@ -353,9 +359,7 @@ namespace DRASANEX.GameTalkRouter
             MessageBuffer buffer;
             if (mBuffers.TryGetValue(receiver.TargetNameLowerCase, out buffer))
             {
-                buffer.mMessages.Enqueue(new KeyValuePair<string, GameTalkMessage>(sender, message));
-                while (buffer.mMessages.Count > buffer.mMaxCount)
-                    buffer.mMessages.Dequeue();
+                buffer.Hold(sender, message);
                 return;
             }
             try
@@ -538,7 +542,7 @@ namespace DRASANEX.GameTalkRouter
                 return;
             foreach (KeyValuePair<string, GameTalkMessage> senderAndMessage in buffer.mMessages)
             {
-                foreach (Listener receiver in mListeners.Where(l => l.TargetNameLowerCase == target))
+                foreach (Listener receiver in mListeners.Where(l => (l.TargetNameLowerCase == target) && ChannelFilterMatches(l, senderAndMessage.Value.ChannelId)))
                     Deliver(senderAndMessage.Key, receiver, senderAndMessage.Value);
             }
         }
@@ -610,6 +614,16 @@ namespace DRASANEX.GameTalkRouter
         {
             public int mMaxCount = int.MaxValue;
             public Queue<KeyValuePair<string, GameTalkMessage>> mMessages = new Queue<KeyValuePair<string, GameTalkMessage>>();
+
+            /// <summary>
+            /// Holds the message, dropping the oldest ones past the count given to StartBuffering.
+            /// </summary>
+            public void Hold(string sender, GameTalkMessage message)
+            {
+                mMessages.Enqueue(new KeyValuePair<string, GameTalkMessage>(sender, message));
+                while (mMessages.Count > mMaxCount)
+                    mMessages.Dequeue();
+            }
         }
 
         private class RepeatedSend
