@@ -137,7 +137,8 @@ namespace GameTalk.Tests
         /// <summary>
         /// GametalkConsole run from the folder root, which holds only the console and the given
         /// programs, with a machine registry of its own holding the given values, root as HOME
-        /// (the sc.exe stand-in keeps its services there) and the given PATH.
+        /// (the sc.exe stand-in keeps its services there) and TMPDIR (a server's named pipes) and
+        /// the given PATH.
         /// </summary>
         private static ProcessStartInfo ConsoleIn(string root, string values, string path, params string[] programs)
         {
@@ -153,6 +154,7 @@ namespace GameTalk.Tests
             info.RedirectStandardOutput = true;
             info.EnvironmentVariables["MONO_REGISTRY_PATH"] = Path.Combine(root, "reg");
             info.EnvironmentVariables["HOME"] = root;
+            info.EnvironmentVariables["TMPDIR"] = root;
             info.EnvironmentVariables["PATH"] = path;
             return info;
         }
@@ -218,22 +220,23 @@ namespace GameTalk.Tests
                                               "<value name=\"UseNamedPipes\" type=\"string\">True</value>",
                                               stubs + ":/usr/bin:/bin",
                                               "GameTalkServer.exe", "DRASANEX.GameTalkRouter.dll");
-            Func<string, Process> sc = arguments =>
+            Func<string, int> sc = arguments =>
             {
                 ProcessStartInfo scInfo = new ProcessStartInfo(Path.Combine(stubs, "sc.exe"), arguments);
                 scInfo.UseShellExecute = false;
                 scInfo.RedirectStandardOutput = true;
-                foreach (string variable in new[] { "HOME", "PATH", "MONO_REGISTRY_PATH" })
-                    scInfo.EnvironmentVariables[variable] = info.EnvironmentVariables[variable];
-                Process process = Process.Start(scInfo);
-                process.StandardOutput.ReadToEnd();
-                process.WaitForExit();
-                return process;
+                scInfo.EnvironmentVariables["HOME"] = root;
+                using (Process process = Process.Start(scInfo))
+                {
+                    process.StandardOutput.ReadToEnd();
+                    process.WaitForExit();
+                    return process.ExitCode;
+                }
             };
             try
             {
-                Assert.Equal(0, sc("create GameServer binPath= " + Path.Combine(root, "GameTalkServer.exe")).ExitCode);
-                Assert.Equal(0, sc("delete GameServer").ExitCode);
+                Assert.Equal(0, sc("create GameServer binPath= " + Path.Combine(root, "GameTalkServer.exe")));
+                Assert.Equal(0, sc("delete GameServer"));
 
                 using (Process console = Process.Start(info))
                 {
@@ -242,7 +245,7 @@ namespace GameTalk.Tests
                 }
                 using (TcpClient client = new TcpClient("127.0.0.1", port))
                     Assert.True(client.Connected);
-                Assert.Equal(0, sc("stop GameServer").ExitCode);
+                Assert.Equal(0, sc("stop GameServer"));
             }
             finally
             {
