@@ -89,6 +89,7 @@ namespace GameTalk.Tests
             Assert.True(SyncReplyGameTalkMessage.GetSynchroId(received, ref id));
             Assert.Equal(7u, id);
             Assert.Null(received.GetChunkData(0x99));
+            Assert.Null(new GameTalkMessage("Fifa").GetChunkData((uint)GameTalkMessage.InternalType.Sender));
         }
 
         [Fact]
@@ -128,6 +129,8 @@ namespace GameTalk.Tests
             {
                 Target target = Configuration.Instance.GetRegisteredTarget(name, 9876);
                 Assert.Equal("PS3", target.Platform);
+                target.SameIpAddressAndPortAsServer = true;
+                Assert.True(((Target)target.Clone()).SameIpAddressAndPortAsServer);
             }
             finally
             {

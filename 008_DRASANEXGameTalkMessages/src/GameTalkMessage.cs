@@ -566,6 +566,8 @@ namespace DRASANEX.GameTalkMessages
         /// <returns></returns>
         public byte[] GetChunkData(uint chunkType)
         {
+            if (null == mLeftOvers)
+                return null;
             using (MemoryStream memStream = new MemoryStream(mLeftOvers))
             {
                 using (BinaryReader reader = new BinaryReader(memStream))

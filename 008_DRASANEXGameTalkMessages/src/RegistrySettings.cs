@@ -443,7 +443,8 @@ namespace DRASANEX.GameTalkMessages
             RegistryKey rkDSS = Microsoft.Win32.Registry.CurrentUser.OpenSubKey(regKey);
             if (rkDSS != null)
             {
-                xboxOne = (string)rkDSS.GetValue("XboxName");
+                using (rkDSS)
+                    xboxOne = (string)rkDSS.GetValue("XboxName");
             }
 
             return xboxOne;

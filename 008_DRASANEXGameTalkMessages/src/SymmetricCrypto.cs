@@ -55,14 +55,13 @@ namespace DRASANEX.GameTalkMessages
             byte[] textPasswordBytes = Encoding.Unicode.GetBytes(textPassword);
             // The salt is random on each call, so the same password gives a different key each
             // time and the result cannot be derived again later.
-            byte[] saltBytes = CreateRandomSalt(7);
-            TripleDESCryptoServiceProvider tripleDes = new TripleDESCryptoServiceProvider();
+            byte[] saltBytes = CreateRandomSalt(16);
             try
             {
-                PasswordDeriveBytes pdb = new PasswordDeriveBytes(textPasswordBytes, saltBytes);
-                // 192 bits gives a 24-byte TripleDES key. Empty input or any derivation error
+                Rfc2898DeriveBytes pdb = new Rfc2898DeriveBytes(textPasswordBytes, saltBytes, 100000, HashAlgorithmName.SHA256);
+                // 24 bytes give a 192-bit TripleDES key. Empty input or any derivation error
                 // returns null.
-                return pdb.CryptDeriveKey("TripleDES", "SHA1", 192, tripleDes.IV);
+                return pdb.GetBytes(24);
             }
             catch
             {
@@ -74,7 +73,6 @@ namespace DRASANEX.GameTalkMessages
                 // not.
                 ClearBytes(textPasswordBytes);
                 ClearBytes(saltBytes);
-                tripleDes.Clear();
             }
             return null;
         }

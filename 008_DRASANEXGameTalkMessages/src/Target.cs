@@ -149,11 +149,12 @@ namespace DRASANEX.GameTalkMessages
 
         /// <summary>
         /// The copy is built through the seven-argument constructor, so it gets its own
-        /// NameLowerCase computed from Name.
+        /// NameLowerCase computed from Name; SameIpAddressAndPortAsServer is copied after it.
         /// </summary>
         public object Clone()
         {
             Target o = new Target(this.Name, this.Platform, this.Version, this.DnsName, this.IpAddress, this.AutoResolveIp,this.Port);
+            o.SameIpAddressAndPortAsServer = this.SameIpAddressAndPortAsServer;
             return o;
         }
     }
