@@ -405,6 +405,10 @@ namespace DRASANEX.FileTalk
             }
             catch(Exception exception)
             {
+                FileBuffer          brokenBuffer        = (FileBuffer)(mFileBuffers[GenerateFileBufferId(message.ChannelId, filePath)]);
+                mFileBuffers.Remove(GenerateFileBufferId(message.ChannelId, filePath));
+                if(brokenBuffer != null)
+                    brokenBuffer.CloseFileStream();
                 errorBytes = GetErrorBytes("RespondToSendFileRequest", exception, null);
                 SendFinalSendFileMessageResponse(errorBytes, replyTo, message.ChannelId);
              }
@@ -615,6 +619,8 @@ namespace DRASANEX.FileTalk
 
         public void DeregisterAndClear()
         {
+            foreach(FileBuffer fileBuffer in mFileBuffers.Values)
+                fileBuffer.CloseFileStream();
             mFileBuffers.Clear();
             lock(mGameTalkMessagesToProcess)
             {
@@ -648,11 +654,11 @@ namespace DRASANEX.FileTalk
             CreateDirectoryIfNotExistent();
             if(mOverwrite)
             {
-                mFileStream = new System.IO.FileStream(mFilePath, System.IO.FileMode.Create, System.IO.FileAccess.Write, System.IO.FileShare.ReadWrite, (int)mByteArraySize);
+                mFileStream = new System.IO.FileStream(mFilePath, System.IO.FileMode.Create, System.IO.FileAccess.Write, System.IO.FileShare.ReadWrite, System.Math.Max((int)mByteArraySize, 1));
             }
             else
             {
-                mFileStream = new System.IO.FileStream(mFilePath, System.IO.FileMode.Append, System.IO.FileAccess.Write, System.IO.FileShare.ReadWrite, (int)mByteArraySize);
+                mFileStream = new System.IO.FileStream(mFilePath, System.IO.FileMode.Append, System.IO.FileAccess.Write, System.IO.FileShare.ReadWrite, System.Math.Max((int)mByteArraySize, 1));
             }
 
             if(!streamingMode)
@@ -661,6 +667,7 @@ namespace DRASANEX.FileTalk
             }
             mCloseFileTimer     = new System.Timers.Timer(1000);      // close the file after 1s of end of transaction
             mCloseFileTimer.Elapsed += new System.Timers.ElapsedEventHandler(CloseFileStream);
+            mCloseFileTimer.Start();
         }
 
         private void CloseFileStream(object sender, System.Timers.ElapsedEventArgs e)
@@ -668,7 +675,7 @@ namespace DRASANEX.FileTalk
             CloseFileStream();
         }
 
-        private void CloseFileStream()
+        internal void CloseFileStream()
         {
             try
             {
@@ -737,6 +744,7 @@ namespace DRASANEX.FileTalk
                 mByteArrayIndex += byteArray.Length;
                 if(IsFull)
                 {
+                    mFileStream.Flush();
                     CloseFileStream();
                 }
             }
