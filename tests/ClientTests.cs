@@ -31,11 +31,12 @@ namespace GameTalk.Tests
         /// <summary>Plays the GameTalk server: reads the client's packets, writes framed packets back.</summary>
         private class FakeServer : IDisposable
         {
-            private TcpListener mListener = new TcpListener(IPAddress.Any, 0);
+            private TcpListener mListener;
             private TcpClient mClient;
             private NetworkStream mStream;
 
-            public FakeServer() { mListener.Start(); }
+            public FakeServer() : this(IPAddress.Any) { }
+            public FakeServer(IPAddress address) { mListener = new TcpListener(address, 0); mListener.Start(); }
             public int Port { get { return ((IPEndPoint)mListener.LocalEndpoint).Port; } }
 
             public void Accept()
@@ -321,6 +322,8 @@ namespace GameTalk.Tests
                 try
                 {
                     server.Accept();
+                    if (!multiThreaded)
+                        Assert.True(Task.Run(() => client.PollBufferedData()).Wait(2000), "a poll of an empty buffer returns");
                     List<string> received = new List<string>();
                     foreach (string filter in new string[] { "", "Fifa", "Fifa.Score", "Fif", "Fifa.Score.Home", "Other" })
                     {
@@ -345,6 +348,64 @@ namespace GameTalk.Tests
                 {
                     client.Shutdown();
                 }
+            }
+        }
+
+        [Fact]
+        public void ConstructorsReachTheNamedServerAndLeaveOutTheMonitorWhenAsked()
+        {
+            // A process named GameTalkServer runs, so the clients install no server.
+            object oldPort = RegistrySettings.GetValue("Port");
+            string folder = Path.Combine(Path.GetTempPath(), "fake-" + Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(folder);
+            File.Copy("/bin/sleep", Path.Combine(folder, "GameTalkServer"));
+            Process running = Process.Start(Path.Combine(folder, "GameTalkServer"), "30");
+            try
+            {
+                using (FakeServer server = new FakeServer(IPAddress.Parse("127.0.0.2")))
+                {
+                    Configuration.Instance.SetGameTalkServerPortNum(server.Port);
+                    GameTalkInstance.GameTalkConfig config = new GameTalkInstance.GameTalkConfig();
+                    config.TargetName = "Tester";
+                    config.ServerName = "127.0.0.2";
+                    GameTalkInstance configured = new GameTalkInstance(config);
+                    server.Accept();
+                    server.ReadAnnouncement();
+                    configured.Shutdown();
+                }
+                using (FakeServer server = new FakeServer())
+                {
+                    Configuration.Instance.SetGameTalkServerPortNum(server.Port);
+                    GameTalkInstance noMonitor = new GameTalkInstance("Tester", "127.0.0.1", GameTalkInstance.InitializationOptions.NoAutoGameTalkMonitorInstall);
+                    server.Accept();
+                    noMonitor.Shutdown();
+                    Assert.DoesNotContain(Process.GetProcesses(), p => Configuration.GetProgramName(p) == "GameTalkViewer");
+                }
+            }
+            finally
+            {
+                running.Kill();
+                RegistrySettings.SetValue("Port", oldPort);
+                Directory.Delete(folder, true);
+            }
+        }
+
+        [Fact]
+        public void ConnectionMovesToAnotherServerAndDisposeStopsItsThreads()
+        {
+            using (FakeServer first = new FakeServer())
+            using (FakeServer second = new FakeServer())
+            {
+                Connection connection = new Connection(null);
+                using (connection)
+                {
+                    Assert.Equal(Connection.ConnectionResult.Success, connection.Connect("127.0.0.1", first.Port));
+                    first.Accept();
+                    Assert.Equal(Connection.ConnectionResult.Success, connection.Connect("127.0.0.1", second.Port));
+                    second.Accept();
+                }
+                Thread reader = (Thread)typeof(Connection).GetField("mReadThread", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).GetValue(connection);
+                Assert.True(reader.Join(1000), "the read thread ends");
             }
         }
 

@@ -143,17 +143,33 @@ namespace DRASANEX.GameTalk
             base.Close();
         }
 
+        /// <summary>
+        /// Dispose, and Close through a TcpClient reference, stop the threads as Close does.
+        /// </summary>
+        protected override void Dispose(bool disposing)
+        {
+            if (disposing && mReadThreadEnabled)
+                Close();
+            base.Dispose(disposing);
+        }
+
         public new ConnectionResult Connect(String host, int port)
         {
             ConnectionResult result = ConnectionResult.Failed;
 
             try
             {
-                // A new connect is made only if the socket is down or the host or port changed.
+                // A new connect is made only if the socket is down or the host or port changed;
+                // a socket still connected to the old host or port is disconnected first.
                 // Calling again with the same target while connected is a no-op and returns
                 // Success.
                 if (!Client.Connected || !host.Equals(mHost) || port != mPort)
                 {
+                    if (Client.Connected)
+                    {
+                        Client.Disconnect(true);
+                        Active = false;
+                    }
                     base.Connect(host, port);
 
                     mHost = string.Copy(host);
@@ -255,8 +271,9 @@ namespace DRASANEX.GameTalk
             {
                 lock (mPacketWriteBuffer)
                 {
-                    // If there are no packets and our read thread is still enabled, wait for a signal.
-                    if (mPacketWriteBuffer.Count == 0 && mReadThreadEnabled)
+                    // If there are no packets, our read thread is still enabled and a process thread
+                    // runs, wait for a signal; a single-threaded poll has nobody to signal it.
+                    if (mPacketWriteBuffer.Count == 0 && mReadThreadEnabled && mProcessThread != null)
                         Monitor.Wait(mPacketWriteBuffer);
 
                     // If our thread is supposed to die.

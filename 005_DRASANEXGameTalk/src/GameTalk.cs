@@ -2,6 +2,7 @@
 #define TRACE
 
 using System;
+using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
@@ -45,7 +46,7 @@ namespace DRASANEX.GameTalk
         protected bool mCustomPort = false;
         protected Dictionary<MessageReceivedDelegate, string> mMessageHandlers = new Dictionary<MessageReceivedDelegate, string>();
         protected Dictionary<SynchronousMessageReceivedDelegate, string> mSynchroMessageHandlers = new Dictionary<SynchronousMessageReceivedDelegate, string>();
-        private Dictionary<uint, GameTalkMessage> mSynchronousResponseGtms = new Dictionary<uint, GameTalkMessage>();
+        private ConcurrentDictionary<uint, GameTalkMessage> mSynchronousResponseGtms = new ConcurrentDictionary<uint, GameTalkMessage>();
         protected Connection.MessageReceivedDelegate mMessageCallback = null;
 
         // Internal unique number for synchronous callbacks
@@ -173,6 +174,8 @@ namespace DRASANEX.GameTalk
         {
             if (initOptions == InitializationOptions.NoAutoGameTalkServerOrMonitorInstall)
                 mGameTalkConfig.AutoInstallGameTalkServer = false;
+            else if (initOptions == InitializationOptions.NoAutoGameTalkMonitorInstall)
+                mGameTalkConfig.AutoInstallGameTalkMonitor = false;
 
             Initialize(clientName, serverName);
         }
@@ -205,7 +208,7 @@ namespace DRASANEX.GameTalk
         public GameTalkInstance(GameTalkConfig gameTalkConfig)
         {
             mGameTalkConfig = gameTalkConfig;
-            Initialize(mGameTalkConfig.TargetName);
+            Initialize(mGameTalkConfig.TargetName, mGameTalkConfig.ServerName);
         }
         #endregion
 
@@ -237,8 +240,8 @@ namespace DRASANEX.GameTalk
                 installedServer = Installer.Instance.InstallServer(this.StartServerAsApp, 
                     mGameTalkConfig.InstallUsbPlugin);
 
-                // Install our monitor if not using a service
-                if (!mGameTalkConfig.IsService)
+                // Install our monitor if not using a service and not asked to leave it out
+                if (!mGameTalkConfig.IsService && mGameTalkConfig.AutoInstallGameTalkMonitor)
                 {
                     Debug.WriteLine("GameTalkInstance.Initialize: an application is running GameTalk (not a service)");
 
@@ -367,6 +370,8 @@ namespace DRASANEX.GameTalk
         public bool RegisterMessageHandler(MessageReceivedDelegate callback, string channel)
         {
             bool retVal = false;
+            // The connection is locked before the handlers, in the order Send and Reconnect take them.
+            lock (mConnection)
             lock (mMessageHandlers)
             {
                 if (!mMessageHandlers.ContainsKey(callback))
@@ -915,20 +920,26 @@ namespace DRASANEX.GameTalk
         {
             // Unlike RegisterMessageHandler this sends nothing to the server; the internal
             // "GameTalk.Synchronous" subscription already delivers every request.
-            if (!mSynchroMessageHandlers.ContainsKey(userCallback))
+            lock (mSynchroMessageHandlers)
             {
-                mSynchroMessageHandlers.Add(userCallback, channel);
-                return true;
-            }
-            else
-            {
-                return false;
+                if (!mSynchroMessageHandlers.ContainsKey(userCallback))
+                {
+                    mSynchroMessageHandlers.Add(userCallback, channel);
+                    return true;
+                }
+                else
+                {
+                    return false;
+                }
             }
         }
         public void UnregisterSynchronousMessageHandler(SynchronousMessageReceivedDelegate synchroMessageHandler)
         {
-            if (mSynchroMessageHandlers.ContainsKey(synchroMessageHandler))
-                mSynchroMessageHandlers.Remove(synchroMessageHandler);
+            lock (mSynchroMessageHandlers)
+            {
+                if (mSynchroMessageHandlers.ContainsKey(synchroMessageHandler))
+                    mSynchroMessageHandlers.Remove(synchroMessageHandler);
+            }
         }
 
         private void SynchronousMessageResponseHandler(GameTalkMessage gameTalkMessage)
@@ -939,9 +950,9 @@ namespace DRASANEX.GameTalk
             if (!SyncReplyGameTalkMessage.GetSynchroId(gameTalkMessage, ref synchroGtmId))
                 return;
 
-            // Add throws if a reply with the same id is already stored, which can happen when a
-            // second reply arrives before the waiting sender removes the first.
-            mSynchronousResponseGtms.Add(synchroGtmId, gameTalkMessage);
+            // The receive thread stores the reply while the sender polls for it. A second reply with
+            // the same id that arrives before the waiting sender removes the first is dropped.
+            mSynchronousResponseGtms.TryAdd(synchroGtmId, gameTalkMessage);
         }
 
         public GameTalkMessage SendSynchronousMessage(string target, GameTalkMessage gameTalkMessage, int numOfPolls, int idleTime)
@@ -978,7 +989,7 @@ namespace DRASANEX.GameTalk
             // The entry is removed whether or not it arrived in time, but a reply arriving after
             // this point is still stored and never removed.
             if (mSynchronousResponseGtms.ContainsKey(synchroGtmId))
-                mSynchronousResponseGtms.Remove(synchroGtmId);
+                mSynchronousResponseGtms.TryRemove(synchroGtmId, out _);
 
             if (returnedGtm != null)
                 returnedGtm.ChannelId = oldChannel; // return to normal so nobody see's our crazy scheme!
