@@ -79,6 +79,8 @@ namespace GameTalk.Tests
             Assert.Equal("2 4", gamer.Numbers(kChat));
             Assert.Equal("4", tool.Numbers(kChat));
             Assert.All(pc.On(kChat), m => Assert.Equal("Tool", m.Sender));
+            Assert.Equal(new[] { "game", "pc" }, new MessageEventArgs(ServerEventType.DataChannelData, "Tool", "@.Game.PC", null).ToTargetLowerArray);
+            Assert.Empty(new MessageEventArgs(ServerEventType.DataChannelData, "Tool", "@", null).ToTargetLowerArray);
         }
 
         [Fact]
@@ -293,6 +295,12 @@ namespace GameTalk.Tests
                 Assert.EndsWith(":Piper:PC:2.8.0.0", connections.ReadLine(l => l.StartsWith("TargetName:")));
                 Assert.StartsWith("MessageReceived: Piper:Piper:Chat:", traffic.ReadLine(l => l.Contains(":Piper:Chat:")));
                 Assert.StartsWith("MessageSent: Piper:Piper:Chat:", traffic.ReadLine(l => l.StartsWith("MessageSent: Piper:Piper:Chat")));
+
+                // lines logged while earlier ones are being written to the pipe are not lost
+                for (int i = 0; i < 20000; i++)
+                    ServerEventManager.LoggingSend(this, new LoggingEventArgs(LoggingEventType.LogConnection, "127.0.0.1:" + i));
+                for (int i = 0; i < 20000; i++)
+                    Assert.Equal("Connection: 127.0.0.1:" + i, connections.ReadLine(l => l.StartsWith("Connection: 127.0.0.1:")));
             }
         }
 

@@ -50,12 +50,11 @@ namespace DRASANEX.GameTalkRouter
                 {
                     // This case sends the message ONLY to the numbered device.
                     // ie Device3 would route the message and be the last to do so.
-                    _ToTarget = toTarget.Substring(2);
+                    _ToTarget = toTarget.Substring(Math.Min(2, toTarget.Length));
                     _ToTargetLowerCase = _ToTarget.ToLower();
-                    // The new array drops the first segment and also the last, so "@.A.B" keeps
-                    // only "a" and not "b". A bare "@" gives length -1 here, and the array
-                    // constructor throws.
-                    string[] tempStringArray = new string[_ToTargetLowerArray.Length - 2];
+                    // The new array drops only the first segment, so "@.A.B" keeps "a" and "b";
+                    // a bare "@" leaves it empty.
+                    string[] tempStringArray = new string[_ToTargetLowerArray.Length - 1];
                     Array.Copy(_ToTargetLowerArray, 1, tempStringArray, 0, tempStringArray.Length);
                     _ToTargetLowerArray = tempStringArray;
                     // This flag is set only here; every other message keeps the false default.

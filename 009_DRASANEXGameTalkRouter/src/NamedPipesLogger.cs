@@ -493,8 +493,8 @@ namespace DRASANEX.GameTalkRouter
 
         /// <summary>
         /// Every 50 ms, copies the whole misc buffer and writes it to the pipe if a viewer is
-        /// connected. The buffer is cleared only after a successful write, so text waits while no
-        /// viewer is connected.
+        /// connected. The written text is removed only after a successful write, so text waits while
+        /// no viewer is connected.
         /// </summary>
         private void WriteMiscLog()
         {
@@ -526,9 +526,9 @@ namespace DRASANEX.GameTalkRouter
                     {
                         lock (mMiscLog)
                         {
-                            // Lines appended between the copy and this clear are lost, since Clear
-                            // empties the whole buffer, not just the part that was written.
-                            mMiscLog.Clear();
+                            // Only the written part is removed, so lines appended since the copy
+                            // wait for the next pass.
+                            mMiscLog.Remove(0, text.Length);
                         }
                     }
                 }
@@ -603,7 +603,7 @@ namespace DRASANEX.GameTalkRouter
                     {
                         lock (mConnectionsLog)
                         {
-                            mConnectionsLog.Clear();
+                            mConnectionsLog.Remove(0, text.Length);
                         }
                     }
                 }

@@ -267,6 +267,9 @@ namespace DRASANEX.GameTalkRouter
                     mProcessDataFromWire = true;
                 }
             }
+            // A client that did not connect is closed, so a retry does not leave its socket open.
+            if (!connected)
+                mTcpConnect.Close();
             return (connected);
         }
 
