@@ -101,6 +101,17 @@ namespace GameTalk.Tests
             Call(viewer, "UpdateFilteredChannels", lobby, EventArgs.Empty);
             Assert.Equal(2, messages.Items.Count);
 
+            // A filter change keeps the newest 100 rows, as a batch does.
+            for (int batch = 0; batch < 2; batch++)
+            {
+                StringBuilder lines = new StringBuilder();
+                for (int i = batch * 75; i < batch * 75 + 75; i++)
+                    lines.Append("MessageReceived: Game.PC:Tool:Score:" + i + "\n");
+                Call(viewer, "ProcessTraffic", lines.ToString());
+            }
+            Call(viewer, "UpdateFilteredChannels", lobby, EventArgs.Empty);
+            Assert.Equal(new[] { "50", "149" }, new[] { messages.Items[0].SubItems[4].Text, messages.Items[99].SubItems[4].Text });
+
             // Clear Logs empties the list for good: a filter change brings no row back.
             Set(viewer, "mListViewMiscellanwousLog", new ListView());
             Call(viewer, "ToolBar_ButtonClick", new ToolBar(), new ToolBarButtonClickEventArgs(new ToolBarButton("Clear Logs")));
@@ -136,6 +147,45 @@ namespace GameTalk.Tests
             Assert.True(WaitFor(() => noClients > 0));
             if (null != old)
                 File.WriteAllBytes(misc, old);
+        }
+
+        [Fact]
+        public void FileReader_ReadsARecreatedShorterFileAgain_AndGivesUpOnASwapTheServerLeaves()
+        {
+            string folder = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "GameTalkServer");
+            string[] files = { "GameTalkServer.txt", "GameTalkServerConnections.txt", "GameTalkServerTraffic2.txt", "WaitForMonitorToDelete.txt", "WaitForServerToDelete.txt" };
+            Dictionary<string, byte[]> old = new Dictionary<string, byte[]>();
+            foreach (string file in files)
+                if (File.Exists(Path.Combine(folder, file)))
+                    old[file] = File.ReadAllBytes(Path.Combine(folder, file));
+            StringBuilder connections = new StringBuilder();
+            FileIOReader reader = new FileIOReader(null, () => { }, () => { }, () => false, clear => { },
+                                                   bytes => { }, bytes => connections.Append(Encoding.ASCII.GetString(bytes)), bytes => false);
+            try
+            {
+                reader.TimerEnabled = false;
+                File.WriteAllText(Path.Combine(folder, files[0]), "");
+                File.WriteAllText(Path.Combine(folder, files[2]), "");
+                File.WriteAllText(Path.Combine(folder, files[1]), "Connection: 127.0.0.1:50001\r\nConnection: 127.0.0.1:50002\r\n");
+                reader.ProcessFileContent();
+                File.WriteAllText(Path.Combine(folder, files[1]), "Connection: 127.0.0.1:50003\r\n");
+                connections.Clear();
+                reader.ProcessFileContent();
+                Assert.Equal("Connection: 127.0.0.1:50003\r\n", connections.ToString());
+
+                // The server asks for a swap and never finishes it: the reader waits a bounded time.
+                File.WriteAllText(Path.Combine(folder, files[3]), "");
+                Assert.True(System.Threading.Tasks.Task.Run(() => typeof(FileIOReader).GetMethod("CheckForGameTalkServerFileSwap", Private).Invoke(reader, null)).Wait(10000));
+            }
+            finally
+            {
+                foreach (string file in files)
+                {
+                    File.Delete(Path.Combine(folder, file));
+                    if (old.ContainsKey(file))
+                        File.WriteAllBytes(Path.Combine(folder, file), old[file]);
+                }
+            }
         }
 
         [Fact]

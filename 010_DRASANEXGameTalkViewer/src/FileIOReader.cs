@@ -143,8 +143,10 @@ namespace DRASANEX.GameTalkViewer
 
                     if (null != fileStream)
                     {
-                        // A file that shrank below the saved position makes this negative, the
-                        // array allocation throws, and the catch yields null on every later tick.
+                        // A file that shrank below the saved position was recreated, so it is read
+                        // again from the start.
+                        if (fileStream.Length < positionInFile)
+                            positionInFile = 0;
                         long bytesLength = fileStream.Length - positionInFile;
 
                         //--------------------------------------------
@@ -309,9 +311,8 @@ namespace DRASANEX.GameTalkViewer
             {
                 DeleteFileCreatedByServer();
 
-                // CreateNew throws if the viewer's sync file still exists from an earlier
-                // handshake.
-                FileStream fs = new FileStream(mPath + mSyncFileForServerToDelete, FileMode.CreateNew);   
+                // Create also takes over a sync file left from an earlier handshake.
+                FileStream fs = new FileStream(mPath + mSyncFileForServerToDelete, FileMode.Create);   
                 fs.Close();
                 //--------------------------------------------------------------
                 // Garbage collection needed to release the file lock
@@ -319,9 +320,11 @@ namespace DRASANEX.GameTalkViewer
                 System.GC.WaitForPendingFinalizers();
                 System.GC.Collect();
                 //--------------------------------------------
-                // Wait until the server has deleted its sync file and finished the file swap.
+                // Wait until the server has deleted its sync file and finished the file swap, for
+                // at most five seconds, so a stopped server does not freeze the window.
                 //--------------------------------------------
-                while (File.Exists(mPath + mSyncFileForServerToDelete))
+                DateTime giveUp = DateTime.UtcNow.AddSeconds(5);
+                while (File.Exists(mPath + mSyncFileForServerToDelete) && DateTime.UtcNow < giveUp)
                 {
                     Thread.Sleep(0);
                 }

@@ -171,12 +171,13 @@ namespace DRASANEX.GameTalkViewer
                         catch { 
                         }
                     }
-                    else
+                    if (mWriter != null)
                     {
                         mWriter.WriteStartElement("LogEntry");
                             mWriter.WriteAttributeString("time", DateTime.Now.ToString() );
                             mWriter.WriteString(text);
                         mWriter.WriteEndElement();
+                        mWriter.Flush();
                     }
                 }
                 catch { 
@@ -188,6 +189,19 @@ namespace DRASANEX.GameTalkViewer
             /// </summary>
             public override void Write(string text)
             {
+            }
+
+            /// <summary>
+            /// Ends the root element and closes the file.
+            /// </summary>
+            public override void Close()
+            {
+                if (mWriter != null)
+                {
+                    mWriter.WriteEndDocument();
+                    mWriter.Close();
+                    mWriter = null;
+                }
             }
         }
 
@@ -1205,6 +1219,7 @@ namespace DRASANEX.GameTalkViewer
                 // "stop" ahead of "delete". It also blocks the UI thread until sc.exe returns. The
                 // exit code is not read.
                 proc.WaitForExit();
+                proc.Dispose();
             }
             catch {} // If the service is already in the desired state trying to change that state will throw an exception.. so ignore those exceptions.. since the service is already in the state the user desires.
         }
@@ -1921,16 +1936,15 @@ namespace DRASANEX.GameTalkViewer
 
             // Rebuilds the view from the backing list, oldest first, applying the current ignore
             // list. Column 3 is the Channel column, an empty string for rows without a channel.
-            // The rebuild stops at 100 rows.
+            // As after a batch, only the newest 100 rows stay.
             mListViewMessages.Items.Clear();
 
             foreach (ListViewItem item in mListViewItems)
             {
                 AddListViewItemToUi(item, item.SubItems[3].Text);
-
-                if (mListViewMessages.Items.Count >= MAX_LIST_VIEW_ITEMS_TO_DISPLAY)
-                    break;
             }
+            while (mListViewMessages.Items.Count > MAX_LIST_VIEW_ITEMS_TO_DISPLAY)
+                mListViewMessages.Items.RemoveAt(0);
         }
 
         /// <summary>

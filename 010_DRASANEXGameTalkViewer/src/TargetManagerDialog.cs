@@ -364,9 +364,8 @@ namespace DRASANEX.GameTalkViewer
         {
             try
             {
-                // Returns early on an empty name, so Update is never called without a name. Any
-                // exception from Update or UpdateList is discarded, and the list is then not
-                // refreshed.
+                // Returns early on an empty name, so Update is never called without a name. An
+                // exception from Update or UpdateList is shown, and the list is then not refreshed.
                 if (string.IsNullOrEmpty(_ComboBoxTargetName.Text))
                     return;
 
@@ -379,8 +378,9 @@ namespace DRASANEX.GameTalkViewer
 
                 UpdateList();
             }
-            catch
+            catch (Exception exception)
             {
+                MessageBox.Show(exception.Message, "GameTalk Monitor", MessageBoxButtons.OK, MessageBoxIcon.Error);
             }
         }
 
