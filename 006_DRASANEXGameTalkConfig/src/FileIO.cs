@@ -57,8 +57,9 @@ namespace DRASANEX.GameTalkConfig
 				}
 				else
 				{					
-					// Read the original file
-					contents = FileIO.ReadFileContent(fileName);
+					// Read the original file; an error reading it leaves the file as it is
+					if (File.Exists(fileName))
+						contents = File.ReadAllText(fileName);
 					if (contents.Length > 66560)
 					{
 						contents = contents.Substring(0, 61440);
@@ -106,11 +107,9 @@ namespace DRASANEX.GameTalkConfig
 				sw = new StreamWriter(fileName, false);
 				sw.AutoFlush = true;
 
-				// Replace existing content
+				// Replace existing content; an error reaches the caller
 				sw.Write(content);
 			}
-			catch
-			{}
 			finally
 			{
 				if (sw != null)
