@@ -289,10 +289,11 @@ namespace GameTalk.Tests
             using (PipeReader traffic = new PipeReader(NamedPipes.kGameTalkTraffic))
             {
                 Probe piper = Client("Piper", kChat);
-                piper.Send("Piper", Numbered(kChat, 1));
 
                 Assert.StartsWith("Connection: 127.0.0.1:", connections.ReadLine(l => l.StartsWith("Connection:")));
                 Assert.EndsWith(":Piper:PC:2.8.0.0", connections.ReadLine(l => l.StartsWith("TargetName:")));
+                // traffic is dropped while the logger has not yet taken the viewer's pipe
+                piper.Send("Piper", Numbered(kChat, 1));
                 Assert.StartsWith("MessageReceived: Piper:Piper:Chat:", traffic.ReadLine(l => l.Contains(":Piper:Chat:")));
                 Assert.StartsWith("MessageSent: Piper:Piper:Chat:", traffic.ReadLine(l => l.StartsWith("MessageSent: Piper:Piper:Chat")));
 
