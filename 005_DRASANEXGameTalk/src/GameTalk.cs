@@ -988,8 +988,7 @@ namespace DRASANEX.GameTalk
 
             // The entry is removed whether or not it arrived in time, but a reply arriving after
             // this point is still stored and never removed.
-            if (mSynchronousResponseGtms.ContainsKey(synchroGtmId))
-                mSynchronousResponseGtms.TryRemove(synchroGtmId, out _);
+            mSynchronousResponseGtms.TryRemove(synchroGtmId, out _);
 
             if (returnedGtm != null)
                 returnedGtm.ChannelId = oldChannel; // return to normal so nobody see's our crazy scheme!
