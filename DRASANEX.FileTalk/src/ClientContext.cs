@@ -67,7 +67,7 @@ namespace DRASANEX.FileTalk
                 writer.Write(filePtr);
 
                 // get size of file in bytes
-                ulong fileSize = 0;
+                ulong fileFlags = 0;
 
                 bool fileSizeAvailable = ((fileSystemInfos[i].Attributes & FileAttributes.Directory) == 0);
                 if(fileSizeAvailable)
@@ -77,16 +77,16 @@ namespace DRASANEX.FileTalk
                 }
                 else
                 {
-                    fileSize |= 1ul;                                                              // set least significant bit to indicate if it's a directory
+                    fileFlags |= 1ul;                                                             // set least significant bit to indicate if it's a directory
                     writer.Write((ulong)0);                                                       // do not use this number as bit manipulation will be used to recover the file size - with fileSize == 0 this would result in a a fileSize of -1
                 }
 
                 // Make FileReadOnly if ReadOnly
                 if ((fileSystemInfos[i].Attributes & FileAttributes.ReadOnly) != 0)
                 {
-                    fileSize |= 2ul; 
+                    fileFlags |= 2ul; 
                 }
-                writer.Write((ulong) fileSize);
+                writer.Write((ulong) fileFlags);
 
                 //Add Creation, Modified & Accessed time
                 writer.Write((ulong) fileSystemInfos[i].CreationTime.Ticks);
