@@ -77,14 +77,14 @@ namespace DRASANEX.FileTalk
                 }
                 else
                 {
-                    fileFlags |= 1ul;                                                             // set least significant bit to indicate if it's a directory
+                    fileFlags |= (ulong)FileTalkMessage.FileFlags.IsDirectory;                    // set least significant bit to indicate if it's a directory
                     writer.Write((ulong)0);                                                       // do not use this number as bit manipulation will be used to recover the file size - with fileSize == 0 this would result in a a fileSize of -1
                 }
 
                 // Make FileReadOnly if ReadOnly
                 if ((fileSystemInfos[i].Attributes & FileAttributes.ReadOnly) != 0)
                 {
-                    fileFlags |= 2ul; 
+                    fileFlags |= (ulong)FileTalkMessage.FileFlags.ReadOnly; 
                 }
                 writer.Write((ulong) fileFlags);
 
@@ -525,7 +525,7 @@ namespace DRASANEX.FileTalk
                 }
                 default:
                 {
-                    if(gameTalkMessage.ChannelId == "FileTalk.Config")  // process config message immediately (it will also be here - but to influence the fulfillment of other requests it must be processed as it is received)
+                    if(gameTalkMessage.ChannelId == FileTalkMessage.sFileTalkConfigChannel)  // process config message immediately (it will also be here - but to influence the fulfillment of other requests it must be processed as it is received)
                     {
                         HandleConfigMessage(gameTalkMessage);
                         return;
