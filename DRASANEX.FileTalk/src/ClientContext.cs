@@ -86,7 +86,7 @@ namespace DRASANEX.FileTalk
                 {
                     fileFlags |= (ulong)FileTalkMessage.FileFlags.ReadOnly; 
                 }
-                writer.Write((ulong) fileFlags);
+                writer.Write(fileFlags);
 
                 //Add Creation, Modified & Accessed time
                 writer.Write((ulong) fileSystemInfos[i].CreationTime.Ticks);
@@ -663,7 +663,7 @@ namespace DRASANEX.FileTalk
 
             if(!streamingMode)
             {
-                mByteArray     = new byte[(long)byteArraySize];
+                mByteArray     = new byte[byteArraySize];
             }
             mCloseFileTimer     = new System.Timers.Timer(1000);      // close the file after 1s of end of transaction
             mCloseFileTimer.Elapsed += new System.Timers.ElapsedEventHandler(CloseFileStream);
@@ -729,11 +729,11 @@ namespace DRASANEX.FileTalk
                 {
                     if(mOverwrite && mByteArrayIndex == 0)
                     {
-                        mFileStream = new System.IO.FileStream(mFilePath, System.IO.FileMode.Create, System.IO.FileAccess.Write, System.IO.FileShare.ReadWrite, (int)byteArray.Length);
+                        mFileStream = new System.IO.FileStream(mFilePath, System.IO.FileMode.Create, System.IO.FileAccess.Write, System.IO.FileShare.ReadWrite, byteArray.Length);
                     }
                     else if(mFileStream == null)
                     {
-                        mFileStream = new System.IO.FileStream(mFilePath, System.IO.FileMode.Append, System.IO.FileAccess.Write, System.IO.FileShare.ReadWrite, (int)byteArray.Length);
+                        mFileStream = new System.IO.FileStream(mFilePath, System.IO.FileMode.Append, System.IO.FileAccess.Write, System.IO.FileShare.ReadWrite, byteArray.Length);
                     }
                 }
                 lock(mFileStream)
