@@ -75,7 +75,7 @@ namespace DRASANEX.FileTalk
                 mWriter.Write((byte)(value));
             }
             else
-                mWriter.Write((short)value);
+                mWriter.Write(value);
         }
 
         public void Write(ushort value)
@@ -87,7 +87,7 @@ namespace DRASANEX.FileTalk
                 mWriter.Write((byte)(value));
             }
             else
-                mWriter.Write((ushort)value);
+                mWriter.Write(value);
         }
 
         public void Write(int value)
@@ -101,7 +101,7 @@ namespace DRASANEX.FileTalk
                 mWriter.Write((byte)(value));
             }
             else
-                mWriter.Write((int)value);
+                mWriter.Write(value);
         }
 
         public void Write(uint value)
@@ -115,7 +115,7 @@ namespace DRASANEX.FileTalk
                 mWriter.Write((byte)(value));
             }
             else
-                mWriter.Write((uint)value);
+                mWriter.Write(value);
         }
 
         public void Write(long value)
@@ -133,7 +133,7 @@ namespace DRASANEX.FileTalk
                 mWriter.Write((byte)(value));
             }
             else
-                mWriter.Write((long)value);
+                mWriter.Write(value);
         }
 
         public void Write(ulong value)
@@ -151,7 +151,7 @@ namespace DRASANEX.FileTalk
                 mWriter.Write((byte)(value));
             }
             else
-                mWriter.Write((ulong)value);
+                mWriter.Write(value);
         }
 
         public void Write(char value)
@@ -193,7 +193,7 @@ namespace DRASANEX.FileTalk
                 mWriter.Write(bytes[0]);
             }
             else
-                mWriter.Write((float)value);
+                mWriter.Write(value);
         }
 
         public void Write(double value)
@@ -212,12 +212,12 @@ namespace DRASANEX.FileTalk
                 mWriter.Write(bytes[0]);
             }
             else
-                mWriter.Write((double)value);
+                mWriter.Write(value);
         }
 
         public void Write(bool value)
         {
-            mWriter.Write((bool)value);
+            mWriter.Write(value);
         }
     }
 }
