@@ -974,7 +974,7 @@ namespace DRASANEX.GameTalk
             gameTalkMessage.ChannelId = "GameTalk.Synchronous." + synchroChannel;
 
             // Finally put our magic number in the chunk data so the message dispatcher can identify this as a special message
-            gameTalkMessage.AddChunkData(BitConverter.GetBytes(synchroGtmId), 65u);
+            gameTalkMessage.AddChunkData(BitConverter.GetBytes(synchroGtmId), GameTalkChunkType.SYNCRONIZED_MESSAGE_RESULT);
 
             // The caller's message is modified in place: its channel stays rewritten after this
             // method returns and the id chunk stays attached.
