@@ -445,7 +445,7 @@ namespace DRASANEX.GameTalk
                         // than the bytes written; the stream was created with exactly msgSize
                         // capacity so the two match here.
                         byte[] packet = bufferStream.GetBuffer();
-                        Connection.ConnectionResult res = mConnection.Send(packet);
+                        mConnection.Send(packet);
                     }
                     catch { }
                 }
