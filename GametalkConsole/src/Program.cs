@@ -70,9 +70,7 @@ namespace GametalkConsole
 
             DRASANEX.GameTalkMessages.GameTalkMessage msg = new DRASANEX.GameTalkMessages.GameTalkMessage(gamechannel);
 
-            // default(Format) is passed as the content format.
-            DRASANEX.GameTalkMessages.GameTalkMessage.Format full = default(DRASANEX.GameTalkMessages.GameTalkMessage.Format);
-            msg.AddKeyContent(key, data, full);
+            msg.AddKeyContent(key, data, DRASANEX.GameTalkMessages.GameTalkMessage.Format.String);
 
 
             DRASANEX.GameTalk.GameTalkManager.Instance.Send(target, msg);
