@@ -37,19 +37,19 @@ namespace GametalkConsole
 
             // The non-short-circuit &= still parses every argument, so success is false if any one
             // of the four is missing.
-            success &= Program.GetArgument("c", args, out gamechannel);
+            success &= GetArgument("c", args, out gamechannel);
 
             string target;
 
-            success &= Program.GetArgument("t", args, out target);
+            success &= GetArgument("t", args, out target);
 
             string key;
 
-            success &= Program.GetArgument("k", args, out key);
+            success &= GetArgument("k", args, out key);
 
             string data;
 
-            success &= Program.GetArgument("s", args, out data);
+            success &= GetArgument("s", args, out data);
 
             if (!success)
             {
