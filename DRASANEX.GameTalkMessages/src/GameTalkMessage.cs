@@ -276,7 +276,7 @@ namespace DRASANEX.GameTalkMessages
 
         private object Deserialize(Format typeCode, byte[] contentBytes, Endian endian)
         {
-            object returnObject = (object)contentBytes;
+            object returnObject = contentBytes;
 
             try
             {
@@ -1130,7 +1130,7 @@ namespace DRASANEX.GameTalkMessages
         public void AddKeyContent(string key, string content)
         {
             Debug.Assert(null == mWholeMessageByteArray, "This GameTalkMessage has not been parsed and therefore its key structure cannot be examined");
-            AddKeyContent(key, (object)content, Format.String);
+            AddKeyContent(key, content, Format.String);
         }
 
         /// <summary>
@@ -1233,7 +1233,7 @@ namespace DRASANEX.GameTalkMessages
         /// </summary>
         /// <param name="key"></param>
         /// <param name="content"></param>
-        public void Add(string key, float content) { AddObject(key, (object)content); }
+        public void Add(string key, float content) { AddObject(key, content); }
 
         /// <summary>
         /// This overload should be used when you are providing the value(s) as a native .Net type.	
@@ -1247,7 +1247,7 @@ namespace DRASANEX.GameTalkMessages
         /// </summary>
         /// <param name="key"></param>
         /// <param name="content"></param>
-        public void Add(string key, double content) { AddObject(key, (object)content); }
+        public void Add(string key, double content) { AddObject(key, content); }
 
         /// <summary>
         /// This overload should be used when you are providing the value(s) as a native .Net type.	
@@ -1262,7 +1262,7 @@ namespace DRASANEX.GameTalkMessages
         /// <param name="key"></param>
         /// <param name="content"></param>
         [CLSCompliant(false)]
-        public void Add(string key, sbyte content) { AddObject(key, (object)content); }
+        public void Add(string key, sbyte content) { AddObject(key, content); }
 
         /// <summary>
         /// This overload should be used when you are providing the value(s) as a native .Net type.	
@@ -1277,7 +1277,7 @@ namespace DRASANEX.GameTalkMessages
         /// </summary>
         /// <param name="key"></param>
         /// <param name="content"></param>
-        public void Add(string key, byte content) { AddObject(key, (object)content); }
+        public void Add(string key, byte content) { AddObject(key, content); }
 
         /// <summary>
         /// This overload should be used when you are providing the value(s) as a native .Net type.	
@@ -1291,7 +1291,7 @@ namespace DRASANEX.GameTalkMessages
         /// </summary>
         /// <param name="key"></param>
         /// <param name="content"></param>
-        public void Add(string key, Int16 content) { AddObject(key, (object)content); }
+        public void Add(string key, Int16 content) { AddObject(key, content); }
 
         /// <summary>
         /// This overload should be used when you are providing the value(s) as a native .Net type.	
@@ -1306,7 +1306,7 @@ namespace DRASANEX.GameTalkMessages
         /// <param name="key"></param>
         /// <param name="content"></param>
         [CLSCompliant(false)]
-        public void Add(string key, UInt16 content) { AddObject(key, (object)content); }
+        public void Add(string key, UInt16 content) { AddObject(key, content); }
 
         /// <summary>
         /// This overload should be used when you are providing the value(s) as a native .Net type.	
@@ -1321,7 +1321,7 @@ namespace DRASANEX.GameTalkMessages
         /// </summary>
         /// <param name="key"></param>
         /// <param name="content"></param>
-        public void Add(string key, Int32 content) { AddObject(key, (object)content); }
+        public void Add(string key, Int32 content) { AddObject(key, content); }
 
         /// <summary>
         /// This overload should be used when you are providing the value(s) as a native .Net type.	
@@ -1336,7 +1336,7 @@ namespace DRASANEX.GameTalkMessages
         /// <param name="key"></param>
         /// <param name="content"></param>
         [CLSCompliant(false)]
-        public void Add(string key, UInt32 content) { AddObject(key, (object)content); }
+        public void Add(string key, UInt32 content) { AddObject(key, content); }
 
         /// <summary>
         /// This overload should be used when you are providing the value(s) as a native .Net type.	
@@ -1351,7 +1351,7 @@ namespace DRASANEX.GameTalkMessages
         /// </summary>
         /// <param name="key"></param>
         /// <param name="content"></param>
-        public void Add(string key, Int64 content) { AddObject(key, (object)content); }
+        public void Add(string key, Int64 content) { AddObject(key, content); }
 
         /// <summary>
         /// This overload should be used when you are providing the value(s) as a native .Net type.	
@@ -1366,7 +1366,7 @@ namespace DRASANEX.GameTalkMessages
         /// <param name="key"></param>
         /// <param name="content"></param>
         [CLSCompliant(false)]
-        public void Add(string key, UInt64 content) { AddObject(key, (object)content); }
+        public void Add(string key, UInt64 content) { AddObject(key, content); }
 
         /// <summary>
         /// This overload should be used when you are providing the value(s) as a native .Net type.	
@@ -1394,7 +1394,7 @@ namespace DRASANEX.GameTalkMessages
         public void AddKeyContentAsBinary(string key, byte[] content)
         {
             Debug.Assert(null == mWholeMessageByteArray, "This GameTalkMessage has not been parsed and therefore its key structure cannot be examined");
-            AddKeyContent(key, (object)content, Format.Binary);
+            AddKeyContent(key, content, Format.Binary);
         }
 
         /// <summary>
@@ -1405,7 +1405,7 @@ namespace DRASANEX.GameTalkMessages
         public void AddKeyContentAsString(string key, string content)
         {
             Debug.Assert(null == mWholeMessageByteArray, "This GameTalkMessage has not been parsed and therefore its key structure cannot be examined");
-            AddKeyContent(key, (object)content, Format.String);
+            AddKeyContent(key, content, Format.String);
         }
         #endregion
 
