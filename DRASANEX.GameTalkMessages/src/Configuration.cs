@@ -161,8 +161,7 @@ namespace DRASANEX.GameTalkMessages
                     return parsed;
                 if (result is bool)
                 {
-                    bool value = (bool)result;
-                    return value;
+                    return (bool)result;
                 }
                 return false;
             }

@@ -428,8 +428,7 @@ namespace DRASANEX.GameTalkMessages
                 }
                 else if (Format.GameTalkMessage == typeCode)
                 {
-                    GameTalkMessage msg = new GameTalkMessage(contentBytes);
-                    returnObject = msg;
+                    returnObject = new GameTalkMessage(contentBytes);
                 }
             }
             catch
@@ -754,9 +753,8 @@ namespace DRASANEX.GameTalkMessages
         private static byte[] ReadBinary(BinaryReader reader)
         {
             uint numBytes = reader.ReadUInt32();
-            byte[] input = reader.ReadBytes((int)numBytes);
 
-            return input;
+            return reader.ReadBytes((int)numBytes);
         }
 
         /// <summary>
