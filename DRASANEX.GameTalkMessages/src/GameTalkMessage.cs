@@ -513,7 +513,7 @@ namespace DRASANEX.GameTalkMessages
                             uint keyContentBits = reader.ReadUInt32();
 
                             Format type = (Format)(keyContentBits & 0x00000003);
-                            Endian endian = (Endian)(keyContentBits & 0x00000080);
+                            Endian endian = (Endian)(keyContentBits & (uint)Endian.BigEndian);
 
                             Format typeCode = (Format)((keyContentBits & 0x0000ff00) >> 8);
                             int typeSize = (int)((keyContentBits & 0x00ff0000) >> 16);
@@ -1612,7 +1612,7 @@ namespace DRASANEX.GameTalkMessages
                         // NOTE:
                         // The 0x80 bit is set when this machine is not little endian.
                         if (!BitConverter.IsLittleEndian)
-                            keyContentMetaBits |= 0x80;
+                            keyContentMetaBits |= (uint)Endian.BigEndian;
 
                         keyContentMetaBits |= Convert.ToUInt32(typeCode) << 8;
                         keyContentMetaBits |= Convert.ToUInt32(typeSize) << 16;
