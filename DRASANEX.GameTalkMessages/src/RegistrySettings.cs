@@ -438,16 +438,16 @@ namespace DRASANEX.GameTalkMessages
         /// </summary>
         public static string GetXenonDNSName() 
         {
-            string xboxOne = null;
+            string xboxName = null;
             string regKey = @"Software\Microsoft\XenonSDK";
-            RegistryKey rkDSS = Microsoft.Win32.Registry.CurrentUser.OpenSubKey(regKey);
-            if (rkDSS != null)
+            RegistryKey xenonSdkKey = Microsoft.Win32.Registry.CurrentUser.OpenSubKey(regKey);
+            if (xenonSdkKey != null)
             {
-                using (rkDSS)
-                    xboxOne = (string)rkDSS.GetValue("XboxName");
+                using (xenonSdkKey)
+                    xboxName = (string)xenonSdkKey.GetValue("XboxName");
             }
 
-            return xboxOne;
+            return xboxName;
         }
 
     }
