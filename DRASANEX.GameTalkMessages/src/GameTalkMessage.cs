@@ -276,7 +276,7 @@ namespace DRASANEX.GameTalkMessages
 
         private object Deserialize(Format typeCode, byte[] contentBytes, Endian endian)
         {
-            object returnObject = (object)contentBytes;
+            object returnObject = contentBytes;
 
             try
             {
@@ -428,8 +428,7 @@ namespace DRASANEX.GameTalkMessages
                 }
                 else if (Format.GameTalkMessage == typeCode)
                 {
-                    GameTalkMessage msg = new GameTalkMessage(contentBytes);
-                    returnObject = msg;
+                    returnObject = new GameTalkMessage(contentBytes);
                 }
             }
             catch
@@ -514,7 +513,7 @@ namespace DRASANEX.GameTalkMessages
                             uint keyContentBits = reader.ReadUInt32();
 
                             Format type = (Format)(keyContentBits & 0x00000003);
-                            Endian endian = (Endian)(keyContentBits & 0x00000080);
+                            Endian endian = (Endian)(keyContentBits & (uint)Endian.BigEndian);
 
                             Format typeCode = (Format)((keyContentBits & 0x0000ff00) >> 8);
                             int typeSize = (int)((keyContentBits & 0x00ff0000) >> 16);
@@ -754,9 +753,8 @@ namespace DRASANEX.GameTalkMessages
         private static byte[] ReadBinary(BinaryReader reader)
         {
             uint numBytes = reader.ReadUInt32();
-            byte[] input = reader.ReadBytes((int)numBytes);
 
-            return input;
+            return reader.ReadBytes((int)numBytes);
         }
 
         /// <summary>
@@ -1130,7 +1128,7 @@ namespace DRASANEX.GameTalkMessages
         public void AddKeyContent(string key, string content)
         {
             Debug.Assert(null == mWholeMessageByteArray, "This GameTalkMessage has not been parsed and therefore its key structure cannot be examined");
-            AddKeyContent(key, (object)content, Format.String);
+            AddKeyContent(key, content, Format.String);
         }
 
         /// <summary>
@@ -1233,7 +1231,7 @@ namespace DRASANEX.GameTalkMessages
         /// </summary>
         /// <param name="key"></param>
         /// <param name="content"></param>
-        public void Add(string key, float content) { AddObject(key, (object)content); }
+        public void Add(string key, float content) { AddObject(key, content); }
 
         /// <summary>
         /// This overload should be used when you are providing the value(s) as a native .Net type.	
@@ -1247,7 +1245,7 @@ namespace DRASANEX.GameTalkMessages
         /// </summary>
         /// <param name="key"></param>
         /// <param name="content"></param>
-        public void Add(string key, double content) { AddObject(key, (object)content); }
+        public void Add(string key, double content) { AddObject(key, content); }
 
         /// <summary>
         /// This overload should be used when you are providing the value(s) as a native .Net type.	
@@ -1262,7 +1260,7 @@ namespace DRASANEX.GameTalkMessages
         /// <param name="key"></param>
         /// <param name="content"></param>
         [CLSCompliant(false)]
-        public void Add(string key, sbyte content) { AddObject(key, (object)content); }
+        public void Add(string key, sbyte content) { AddObject(key, content); }
 
         /// <summary>
         /// This overload should be used when you are providing the value(s) as a native .Net type.	
@@ -1277,7 +1275,7 @@ namespace DRASANEX.GameTalkMessages
         /// </summary>
         /// <param name="key"></param>
         /// <param name="content"></param>
-        public void Add(string key, byte content) { AddObject(key, (object)content); }
+        public void Add(string key, byte content) { AddObject(key, content); }
 
         /// <summary>
         /// This overload should be used when you are providing the value(s) as a native .Net type.	
@@ -1291,7 +1289,7 @@ namespace DRASANEX.GameTalkMessages
         /// </summary>
         /// <param name="key"></param>
         /// <param name="content"></param>
-        public void Add(string key, Int16 content) { AddObject(key, (object)content); }
+        public void Add(string key, Int16 content) { AddObject(key, content); }
 
         /// <summary>
         /// This overload should be used when you are providing the value(s) as a native .Net type.	
@@ -1306,7 +1304,7 @@ namespace DRASANEX.GameTalkMessages
         /// <param name="key"></param>
         /// <param name="content"></param>
         [CLSCompliant(false)]
-        public void Add(string key, UInt16 content) { AddObject(key, (object)content); }
+        public void Add(string key, UInt16 content) { AddObject(key, content); }
 
         /// <summary>
         /// This overload should be used when you are providing the value(s) as a native .Net type.	
@@ -1321,7 +1319,7 @@ namespace DRASANEX.GameTalkMessages
         /// </summary>
         /// <param name="key"></param>
         /// <param name="content"></param>
-        public void Add(string key, Int32 content) { AddObject(key, (object)content); }
+        public void Add(string key, Int32 content) { AddObject(key, content); }
 
         /// <summary>
         /// This overload should be used when you are providing the value(s) as a native .Net type.	
@@ -1336,7 +1334,7 @@ namespace DRASANEX.GameTalkMessages
         /// <param name="key"></param>
         /// <param name="content"></param>
         [CLSCompliant(false)]
-        public void Add(string key, UInt32 content) { AddObject(key, (object)content); }
+        public void Add(string key, UInt32 content) { AddObject(key, content); }
 
         /// <summary>
         /// This overload should be used when you are providing the value(s) as a native .Net type.	
@@ -1351,7 +1349,7 @@ namespace DRASANEX.GameTalkMessages
         /// </summary>
         /// <param name="key"></param>
         /// <param name="content"></param>
-        public void Add(string key, Int64 content) { AddObject(key, (object)content); }
+        public void Add(string key, Int64 content) { AddObject(key, content); }
 
         /// <summary>
         /// This overload should be used when you are providing the value(s) as a native .Net type.	
@@ -1366,7 +1364,7 @@ namespace DRASANEX.GameTalkMessages
         /// <param name="key"></param>
         /// <param name="content"></param>
         [CLSCompliant(false)]
-        public void Add(string key, UInt64 content) { AddObject(key, (object)content); }
+        public void Add(string key, UInt64 content) { AddObject(key, content); }
 
         /// <summary>
         /// This overload should be used when you are providing the value(s) as a native .Net type.	
@@ -1394,7 +1392,7 @@ namespace DRASANEX.GameTalkMessages
         public void AddKeyContentAsBinary(string key, byte[] content)
         {
             Debug.Assert(null == mWholeMessageByteArray, "This GameTalkMessage has not been parsed and therefore its key structure cannot be examined");
-            AddKeyContent(key, (object)content, Format.Binary);
+            AddKeyContent(key, content, Format.Binary);
         }
 
         /// <summary>
@@ -1405,7 +1403,7 @@ namespace DRASANEX.GameTalkMessages
         public void AddKeyContentAsString(string key, string content)
         {
             Debug.Assert(null == mWholeMessageByteArray, "This GameTalkMessage has not been parsed and therefore its key structure cannot be examined");
-            AddKeyContent(key, (object)content, Format.String);
+            AddKeyContent(key, content, Format.String);
         }
         #endregion
 
@@ -1614,7 +1612,7 @@ namespace DRASANEX.GameTalkMessages
                         // NOTE:
                         // The 0x80 bit is set when this machine is not little endian.
                         if (!BitConverter.IsLittleEndian)
-                            keyContentMetaBits |= 0x80;
+                            keyContentMetaBits |= (uint)Endian.BigEndian;
 
                         keyContentMetaBits |= Convert.ToUInt32(typeCode) << 8;
                         keyContentMetaBits |= Convert.ToUInt32(typeSize) << 16;
