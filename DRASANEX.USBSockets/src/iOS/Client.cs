@@ -19,8 +19,8 @@ namespace DRASANEX.USBSockets.iOS
 
         public override bool Initialize(string uuid)
         {
-            int error = Module1.idevice_new(out mDevice, uuid);
-            if (error != Module1.IDEVICE_E_SUCCESS)
+            int error = LibIMobileDevice.idevice_new(out mDevice, uuid);
+            if (error != LibIMobileDevice.IDEVICE_E_SUCCESS)
             {
                 mDevice = IntPtr.Zero;
                 mLastErrorMessage = "idevice_new failed for " + uuid + ": " + error;
@@ -37,8 +37,8 @@ namespace DRASANEX.USBSockets.iOS
                 return false;
             }
             IntPtr connection;
-            int error = Module1.idevice_connect(mDevice, (ushort)port, out connection);
-            if (error != Module1.IDEVICE_E_SUCCESS)
+            int error = LibIMobileDevice.idevice_connect(mDevice, (ushort)port, out connection);
+            if (error != LibIMobileDevice.IDEVICE_E_SUCCESS)
             {
                 mLastErrorMessage = "idevice_connect to port " + port + " failed: " + error;
                 return false;
@@ -58,7 +58,7 @@ namespace DRASANEX.USBSockets.iOS
                 {
                     if (mConnection != IntPtr.Zero)
                     {
-                        Module1.idevice_disconnect(mConnection);
+                        LibIMobileDevice.idevice_disconnect(mConnection);
                         mConnection = IntPtr.Zero;
                     }
                 }
@@ -82,8 +82,8 @@ namespace DRASANEX.USBSockets.iOS
                     while (total < size)
                     {
                         uint sent;
-                        int error = Module1.idevice_connection_send(mConnection, data + offset + total, (uint)(size - total), out sent);
-                        if (error != Module1.IDEVICE_E_SUCCESS || sent == 0)
+                        int error = LibIMobileDevice.idevice_connection_send(mConnection, data + offset + total, (uint)(size - total), out sent);
+                        if (error != LibIMobileDevice.IDEVICE_E_SUCCESS || sent == 0)
                         {
                             mLastErrorMessage = "idevice_connection_send failed: " + error;
                             return 0;
@@ -112,13 +112,13 @@ namespace DRASANEX.USBSockets.iOS
                     int error;
                     fixed (byte* data = buffer)
                     {
-                        error = Module1.idevice_connection_receive_timeout(mConnection, data + offset, (uint)size, out received, kReceiveTimeout);
+                        error = LibIMobileDevice.idevice_connection_receive_timeout(mConnection, data + offset, (uint)size, out received, kReceiveTimeout);
                     }
-                    if (error == Module1.IDEVICE_E_SUCCESS && received > 0)
+                    if (error == LibIMobileDevice.IDEVICE_E_SUCCESS && received > 0)
                     {
                         return (int)received;
                     }
-                    if (error != Module1.IDEVICE_E_TIMEOUT)
+                    if (error != LibIMobileDevice.IDEVICE_E_TIMEOUT)
                     {
                         mLastErrorMessage = "idevice_connection_receive_timeout failed: " + error;
                         return -1;
@@ -137,24 +137,24 @@ namespace DRASANEX.USBSockets.iOS
                 if (mDeviceName == null && mDevice != IntPtr.Zero)
                 {
                     IntPtr lockdown;
-                    int error = Module1.lockdownd_client_new(mDevice, out lockdown, "UsbPlugin");
+                    int error = LibIMobileDevice.lockdownd_client_new(mDevice, out lockdown, "UsbPlugin");
                     if (error != 0)
                     {
                         mLastErrorMessage = "lockdownd_client_new failed: " + error;
                         return string.Empty;
                     }
                     IntPtr name;
-                    error = Module1.lockdownd_get_device_name(lockdown, out name);
+                    error = LibIMobileDevice.lockdownd_get_device_name(lockdown, out name);
                     if (error == 0)
                     {
                         mDeviceName = Marshal.PtrToStringAnsi(name);
-                        Module1.free(name);
+                        LibIMobileDevice.free(name);
                     }
                     else
                     {
                         mLastErrorMessage = "lockdownd_get_device_name failed: " + error;
                     }
-                    Module1.lockdownd_client_free(lockdown);
+                    LibIMobileDevice.lockdownd_client_free(lockdown);
                 }
                 return mDeviceName ?? string.Empty;
             }
@@ -175,7 +175,7 @@ namespace DRASANEX.USBSockets.iOS
             Close();
             if (mDevice != IntPtr.Zero)
             {
-                Module1.idevice_free(mDevice);
+                LibIMobileDevice.idevice_free(mDevice);
                 mDevice = IntPtr.Zero;
             }
             base.Dispose(t);

@@ -72,12 +72,12 @@ namespace DRASANEX.USBSockets.iOS
 		/// </summary>
 		public unsafe void StartServer()
 		{
-			Module1.idevice_event_subscribe(Module1.sEventCallback, null);
+			LibIMobileDevice.idevice_event_subscribe(LibIMobileDevice.sEventCallback, null);
 		}
 
 		public sealed override void StopServer()
 		{
-			Module1.idevice_event_unsubscribe();
+			LibIMobileDevice.idevice_event_unsubscribe();
 		}
 
 		protected void Dispose(bool disposing)

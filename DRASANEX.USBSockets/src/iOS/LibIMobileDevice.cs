@@ -30,7 +30,7 @@ namespace DRASANEX.USBSockets.iOS
     /// <summary>
     /// The native calls into libimobiledevice (Debian's libimobiledevice6).
     /// </summary>
-    public static unsafe class Module1
+    public static unsafe class LibIMobileDevice
     {
         private const string kLibrary = "libimobiledevice-1.0.so.6";
 
