@@ -215,14 +215,14 @@ namespace GameTalk.Tests
                     e.udid = (sbyte*)text;
                     e.conn_type = idevice_connection_type.CONNECTION_USBMUXD;
                     e.@event = idevice_event_type.IDEVICE_DEVICE_ADD;
-                    server.idevice_event_cb_t(&e, null);
+                    server.OnDeviceEvent(&e, null);
                     e.@event = idevice_event_type.IDEVICE_DEVICE_REMOVE;
-                    server.idevice_event_cb_t(&e, null);
+                    server.OnDeviceEvent(&e, null);
                     e.@event = idevice_event_type.IDEVICE_DEVICE_PAIRED;
-                    server.idevice_event_cb_t(&e, null);
+                    server.OnDeviceEvent(&e, null);
                     e.conn_type = idevice_connection_type.CONNECTION_NETWORK;
                     e.@event = idevice_event_type.IDEVICE_DEVICE_ADD;
-                    server.idevice_event_cb_t(&e, null);
+                    server.OnDeviceEvent(&e, null);
                 }
             }
             Assert.Equal(new string[] { "add 00008030-001", "remove 00008030-001" }, events);

@@ -49,7 +49,7 @@ namespace DRASANEX.USBSockets.iOS
             Server server = Server.spInstance;
             if (server != null)
             {
-                server.idevice_event_cb_t(@event, user_data);
+                server.OnDeviceEvent(@event, user_data);
             }
         }
 

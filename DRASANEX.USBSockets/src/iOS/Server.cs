@@ -23,7 +23,7 @@ namespace DRASANEX.USBSockets.iOS
 			spInstance = null;
 		}
 
-        unsafe public void idevice_event_cb_t(idevice_event_t* @event, void* user_data)
+        unsafe public void OnDeviceEvent(idevice_event_t* @event, void* user_data)
         {
             string szUDID = null;
             // Only connections through the USB multiplexing service are reported. Other connection
@@ -67,7 +67,7 @@ namespace DRASANEX.USBSockets.iOS
         }
 
 		/// <summary>
-		/// Subscribes to libimobiledevice's device events; each one reaches idevice_event_cb_t of
+		/// Subscribes to libimobiledevice's device events; each one reaches OnDeviceEvent of
 		/// the current instance.
 		/// </summary>
 		public unsafe void StartServer()
