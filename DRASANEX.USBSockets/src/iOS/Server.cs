@@ -38,11 +38,10 @@ namespace DRASANEX.USBSockets.iOS
                 {
                     case idevice_event_type.IDEVICE_DEVICE_ADD:
                         {
-                            Server this1 = this;
                             // Copying the delegate to a local before the null check means a
                             // handler removed on another thread between the check and the call
                             // cannot leave a null to invoke.
-                            DRASANEX.USBSockets.DeviceConnectedDelegate connectedHandler = this1.mDeviceConnectedEvent;
+                            DRASANEX.USBSockets.DeviceConnectedDelegate connectedHandler = mDeviceConnectedEvent;
                             if (connectedHandler != null)
                             {
                                 connectedHandler(szUDID);
@@ -52,8 +51,7 @@ namespace DRASANEX.USBSockets.iOS
 
                     case idevice_event_type.IDEVICE_DEVICE_REMOVE:
                         {
-                            Server this2 = this;
-                            DRASANEX.USBSockets.DeviceDisconnectedDelegate disconnectedHandler = this2.mDeviceDisconnectedEvent;
+                            DRASANEX.USBSockets.DeviceDisconnectedDelegate disconnectedHandler = mDeviceDisconnectedEvent;
                             if (disconnectedHandler != null)
                             {
                                 disconnectedHandler(szUDID);
