@@ -11,7 +11,6 @@ namespace DRASANEX.USBSockets.iOS
 		private event DRASANEX.USBSockets.DeviceDisconnectedDelegate mDeviceDisconnectedEvent;
 
 		public Server()
-			: base()
 		{
 			// The static always holds the most recently constructed instance. Each new one
 			// replaces the last.
@@ -61,7 +60,6 @@ namespace DRASANEX.USBSockets.iOS
 
                 }
             }
-            return;
         }
 
 		/// <summary>
@@ -84,14 +82,12 @@ namespace DRASANEX.USBSockets.iOS
 			{
 				ReleaseInstance();
 			}
-			return;
 		}
 
 		public void Dispose()
 		{
 			Dispose(true);
 			GC.SuppressFinalize(this);
-			return;
 		}
 
 		public override event DRASANEX.USBSockets.DeviceConnectedDelegate DeviceConnected
