@@ -28,11 +28,11 @@ namespace DRASANEX.USBSockets
         }
 
         /// <summary>
-        /// Managed cleanup runs only when t is true, as it is on the call from Dispose().
+        /// Managed cleanup runs only when disposing is true, as it is on the call from Dispose().
         /// </summary>
-        protected virtual void Dispose([MarshalAs(UnmanagedType.U1)] bool t)
+        protected virtual void Dispose([MarshalAs(UnmanagedType.U1)] bool disposing)
         {
-            if (t)
+            if (disposing)
             {
                 DisposeManaged();
             }

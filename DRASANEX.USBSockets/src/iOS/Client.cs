@@ -170,7 +170,7 @@ namespace DRASANEX.USBSockets.iOS
             get { return mLastErrorMessage; }
         }
 
-        protected override void Dispose(bool t)
+        protected override void Dispose(bool disposing)
         {
             Close();
             if (mDevice != IntPtr.Zero)
@@ -178,7 +178,7 @@ namespace DRASANEX.USBSockets.iOS
                 LibIMobileDevice.idevice_free(mDevice);
                 mDevice = IntPtr.Zero;
             }
-            base.Dispose(t);
+            base.Dispose(disposing);
         }
     }
 }
