@@ -84,7 +84,7 @@ namespace DRASANEX.GameTalkRouter
         /****
          * EVENT DIRECTED METHODS
          */
-        protected new void ConnectionThread()
+        protected void ConnectionThread()
         {
             // The loop ends only on interruption or a null socket. Any other exception is
             // swallowed, and the next pass retries after the sleep.
