@@ -238,12 +238,12 @@ const int gGameTalkServerPort = {1};
 
 		static private string GetIpAddress()
 		{
-			string ipAddress = Dns.GetHostName();
+			string hostName = Dns.GetHostName();
 			string strIPAddress = "0.0.0.0";
 
 			try
 			{
-				IPAddress[] arrIPAddresses = Dns.GetHostAddresses(ipAddress);
+				IPAddress[] arrIPAddresses = Dns.GetHostAddresses(hostName);
 				foreach (IPAddress address in arrIPAddresses)
 				{
 					if (address.AddressFamily == AddressFamily.InterNetwork)
