@@ -11,7 +11,6 @@ namespace DRASANEX.USBSockets.iOS
 		private event DRASANEX.USBSockets.DeviceDisconnectedDelegate mDeviceDisconnectedEvent;
 
 		public Server()
-			: base()
 		{
 			// The static always holds the most recently constructed instance. Each new one
 			// replaces the last.
@@ -23,7 +22,7 @@ namespace DRASANEX.USBSockets.iOS
 			spInstance = null;
 		}
 
-        unsafe public void idevice_event_cb_t(idevice_event_t* @event, void* user_data)
+        unsafe public void OnDeviceEvent(idevice_event_t* @event, void* user_data)
         {
             string szUDID = null;
             // Only connections through the USB multiplexing service are reported. Other connection
@@ -38,11 +37,10 @@ namespace DRASANEX.USBSockets.iOS
                 {
                     case idevice_event_type.IDEVICE_DEVICE_ADD:
                         {
-                            Server this1 = this;
                             // Copying the delegate to a local before the null check means a
                             // handler removed on another thread between the check and the call
                             // cannot leave a null to invoke.
-                            DRASANEX.USBSockets.DeviceConnectedDelegate connectedHandler = this1.mDeviceConnectedEvent;
+                            DRASANEX.USBSockets.DeviceConnectedDelegate connectedHandler = mDeviceConnectedEvent;
                             if (connectedHandler != null)
                             {
                                 connectedHandler(szUDID);
@@ -52,8 +50,7 @@ namespace DRASANEX.USBSockets.iOS
 
                     case idevice_event_type.IDEVICE_DEVICE_REMOVE:
                         {
-                            Server this2 = this;
-                            DRASANEX.USBSockets.DeviceDisconnectedDelegate disconnectedHandler = this2.mDeviceDisconnectedEvent;
+                            DRASANEX.USBSockets.DeviceDisconnectedDelegate disconnectedHandler = mDeviceDisconnectedEvent;
                             if (disconnectedHandler != null)
                             {
                                 disconnectedHandler(szUDID);
@@ -63,21 +60,20 @@ namespace DRASANEX.USBSockets.iOS
 
                 }
             }
-            return;
         }
 
 		/// <summary>
-		/// Subscribes to libimobiledevice's device events; each one reaches idevice_event_cb_t of
+		/// Subscribes to libimobiledevice's device events; each one reaches OnDeviceEvent of
 		/// the current instance.
 		/// </summary>
 		public unsafe void StartServer()
 		{
-			Module1.idevice_event_subscribe(Module1.sEventCallback, null);
+			LibIMobileDevice.idevice_event_subscribe(LibIMobileDevice.sEventCallback, null);
 		}
 
 		public sealed override void StopServer()
 		{
-			Module1.idevice_event_unsubscribe();
+			LibIMobileDevice.idevice_event_unsubscribe();
 		}
 
 		protected void Dispose(bool disposing)
@@ -86,14 +82,12 @@ namespace DRASANEX.USBSockets.iOS
 			{
 				ReleaseInstance();
 			}
-			return;
 		}
 
 		public void Dispose()
 		{
 			Dispose(true);
 			GC.SuppressFinalize(this);
-			return;
 		}
 
 		public override event DRASANEX.USBSockets.DeviceConnectedDelegate DeviceConnected
