@@ -2002,7 +2002,7 @@ namespace DRASANEX.GameTalkViewer
 
         }
 
-        private static bool IsRequiredGreaterOrEqualToRequestedVersion(string requiredVersionStr, string currentVersionStr)
+        private static bool IsCurrentGreaterOrEqualToRequiredVersion(string requiredVersionStr, string currentVersionStr)
         {
             bool isGreater = false;
 
@@ -2049,7 +2049,7 @@ namespace DRASANEX.GameTalkViewer
                     mServerVersionStr = gameTalkServerVersion;
                     // The flag is only set here, so traffic arriving before the visibility first
                     // changes is parsed with the older layout.
-                    if ((mServerVersionStr != null) && IsRequiredGreaterOrEqualToRequestedVersion("2.8.0.0", mServerVersionStr))
+                    if ((mServerVersionStr != null) && IsCurrentGreaterOrEqualToRequiredVersion("2.8.0.0", mServerVersionStr))
                         mServerIsAtLeast2_8_0 = true;
                     else
                         mServerIsAtLeast2_8_0 = false;
