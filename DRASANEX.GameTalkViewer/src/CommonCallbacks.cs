@@ -13,7 +13,7 @@ namespace DRASANEX.GameTalkViewer
         public delegate void ResumeLayoutOfPanelsDelegate();
         public delegate bool HaveConnectionsDelegate();
         public delegate void ShowNoClientsConnectedDelegate(bool clearMiscListBox);
-        public delegate void ProcessMiscDelegate(byte[] connectionsBuffer);
+        public delegate void ProcessMiscDelegate(byte[] miscBuffer);
         public delegate void ProcessMiscStringDelegate(String text);
         public delegate void ProcessConnectionsDelegate(byte[] connectionsBuffer);
         public delegate void ProcessConnectionsStringDelegate(String text);
@@ -21,7 +21,7 @@ namespace DRASANEX.GameTalkViewer
         /// Returning true tells the reader the traffic buffer is no longer needed, which triggers a
         /// forced garbage collection.
         /// </summary>
-        public delegate bool ProcessTrafficDelegate(byte[] connectionsBuffer);
+        public delegate bool ProcessTrafficDelegate(byte[] trafficBuffer);
         public delegate bool ProcessTrafficStringDelegate(String text);
         #endregion
     }
