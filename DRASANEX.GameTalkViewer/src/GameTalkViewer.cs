@@ -1951,10 +1951,10 @@ namespace DRASANEX.GameTalkViewer
         /// Dispatch is by button Text, so renaming a button in the designer turns its click into a
         /// no-op here. Drop-down buttons act through their menus.
         /// </summary>
-        private void ToolBar_ButtonClick(object sender, ToolBarButtonClickEventArgs evetnArg)
+        private void ToolBar_ButtonClick(object sender, ToolBarButtonClickEventArgs e)
         {
             // Use the text of the button that sent the event to determine what to do.
-            switch (evetnArg.Button.Text)
+            switch (e.Button.Text)
             {
                 case "Target Manager":
                     {
