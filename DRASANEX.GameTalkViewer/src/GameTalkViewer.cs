@@ -1379,7 +1379,7 @@ namespace DRASANEX.GameTalkViewer
                             MessageBoxButtons.OK, MessageBoxIcon.Asterisk);
         }
 
-        private void ChangeGameTalkServerExecutableTo32Bit(bool use32Bit)
+        private void ChangeGameTalkServerExecutableBitSize(bool use32Bit)
         {
             // The setting is stored and the menu refreshed before the server is removed. The
             // message then tells the user the change applies once a GameTalk enabled application
@@ -1391,12 +1391,12 @@ namespace DRASANEX.GameTalkViewer
 
         private void _MenuItemUse64BitServer_Click(object sender, EventArgs e)
         {
-            ChangeGameTalkServerExecutableTo32Bit(false);
+            ChangeGameTalkServerExecutableBitSize(false);
         }
 
         private void _MenuItemUse32BitServer_Click(object sender, EventArgs e)
         {
-            ChangeGameTalkServerExecutableTo32Bit(true);
+            ChangeGameTalkServerExecutableBitSize(true);
         }
 
         private void UpdateLogging( bool useNamedPipes )
