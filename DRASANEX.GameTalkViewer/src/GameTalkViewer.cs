@@ -1,6 +1,5 @@
 using System;
 using System.Drawing;
-using System.Collections;
 using System.Collections.Generic;
 using System.ComponentModel;
 using System.Windows.Forms;
@@ -154,7 +153,6 @@ namespace DRASANEX.GameTalkViewer
                 {
                     if (mWriter == null)
                     {
-                        string now = DateTime.Now.ToString("[dd-MMMM-yyyy]hh-mm-ss");
                         FileStream fileStream;
                         try
                         {
@@ -1041,7 +1039,6 @@ namespace DRASANEX.GameTalkViewer
             }
 
             System.Reflection.Assembly thisAssembly = System.Reflection.Assembly.GetExecutingAssembly();
-            string[] assemblyNames = thisAssembly.GetManifestResourceNames();
 
             // Embedded copies are tried by exact name, then lower-cased. Next comes the interop
             // assemblies folder on the system drive; returning null lets the load fail normally.
@@ -1563,7 +1560,6 @@ namespace DRASANEX.GameTalkViewer
                     // Rows are matched by the "address:port" text, built the same way as when they
                     // were added.
                     string lookingForStr = ipAndPort[1].Trim() + ":" + ipAndPort[2].Trim();
-                    ArrayList itemsToRemove = new ArrayList();
                     foreach (Object foundObj in mListViewConnections.Items)
                     {
                         ListViewItem foundLVI = (ListViewItem)foundObj;
