@@ -2057,7 +2057,7 @@ namespace DRASANEX.GameTalkViewer
 
                     // Any port text other than 9876 tints the form Salmon. An empty port leaves
                     // the system color.
-                    if (!String.IsNullOrEmpty(mServerPortNum) && (mServerPortNum != "9876" ))
+                    if (!String.IsNullOrEmpty(mServerPortNum) && (mServerPortNum != TargetManager.DEFAULT_PORT.ToString()))
                         BackColor = Color.Salmon;
                     else
                         BackColor = Color.FromName("Control"); // Set to the current "system theme color"
