@@ -1,6 +1,5 @@
 using System;
 using System.Drawing;
-using System.Collections;
 using System.Collections.Generic;
 using System.ComponentModel;
 using System.Windows.Forms;
@@ -154,7 +153,6 @@ namespace DRASANEX.GameTalkViewer
                 {
                     if (mWriter == null)
                     {
-                        string now = DateTime.Now.ToString("[dd-MMMM-yyyy]hh-mm-ss");
                         FileStream fileStream;
                         try
                         {
@@ -1041,7 +1039,6 @@ namespace DRASANEX.GameTalkViewer
             }
 
             System.Reflection.Assembly thisAssembly = System.Reflection.Assembly.GetExecutingAssembly();
-            string[] assemblyNames = thisAssembly.GetManifestResourceNames();
 
             // Embedded copies are tried by exact name, then lower-cased. Next comes the interop
             // assemblies folder on the system drive; returning null lets the load fail normally.
@@ -1379,7 +1376,7 @@ namespace DRASANEX.GameTalkViewer
                             MessageBoxButtons.OK, MessageBoxIcon.Asterisk);
         }
 
-        private void ChangeGameTalkServerExecutableTo32Bit(bool use32Bit)
+        private void ChangeGameTalkServerExecutableBitSize(bool use32Bit)
         {
             // The setting is stored and the menu refreshed before the server is removed. The
             // message then tells the user the change applies once a GameTalk enabled application
@@ -1391,12 +1388,12 @@ namespace DRASANEX.GameTalkViewer
 
         private void _MenuItemUse64BitServer_Click(object sender, EventArgs e)
         {
-            ChangeGameTalkServerExecutableTo32Bit(false);
+            ChangeGameTalkServerExecutableBitSize(false);
         }
 
         private void _MenuItemUse32BitServer_Click(object sender, EventArgs e)
         {
-            ChangeGameTalkServerExecutableTo32Bit(true);
+            ChangeGameTalkServerExecutableBitSize(true);
         }
 
         private void UpdateLogging( bool useNamedPipes )
@@ -1563,7 +1560,6 @@ namespace DRASANEX.GameTalkViewer
                     // Rows are matched by the "address:port" text, built the same way as when they
                     // were added.
                     string lookingForStr = ipAndPort[1].Trim() + ":" + ipAndPort[2].Trim();
-                    ArrayList itemsToRemove = new ArrayList();
                     foreach (Object foundObj in mListViewConnections.Items)
                     {
                         ListViewItem foundLVI = (ListViewItem)foundObj;
@@ -1951,10 +1947,10 @@ namespace DRASANEX.GameTalkViewer
         /// Dispatch is by button Text, so renaming a button in the designer turns its click into a
         /// no-op here. Drop-down buttons act through their menus.
         /// </summary>
-        private void ToolBar_ButtonClick(object sender, ToolBarButtonClickEventArgs evetnArg)
+        private void ToolBar_ButtonClick(object sender, ToolBarButtonClickEventArgs e)
         {
             // Use the text of the button that sent the event to determine what to do.
-            switch (evetnArg.Button.Text)
+            switch (e.Button.Text)
             {
                 case "Target Manager":
                     {
@@ -2002,7 +1998,7 @@ namespace DRASANEX.GameTalkViewer
 
         }
 
-        private static bool IsRequiredGreaterOrEqualToRequestedVersion(string requiredVersionStr, string currentVersionStr)
+        private static bool IsCurrentGreaterOrEqualToRequiredVersion(string requiredVersionStr, string currentVersionStr)
         {
             bool isGreater = false;
 
@@ -2049,7 +2045,7 @@ namespace DRASANEX.GameTalkViewer
                     mServerVersionStr = gameTalkServerVersion;
                     // The flag is only set here, so traffic arriving before the visibility first
                     // changes is parsed with the older layout.
-                    if ((mServerVersionStr != null) && IsRequiredGreaterOrEqualToRequestedVersion("2.8.0.0", mServerVersionStr))
+                    if ((mServerVersionStr != null) && IsCurrentGreaterOrEqualToRequiredVersion("2.8.0.0", mServerVersionStr))
                         mServerIsAtLeast2_8_0 = true;
                     else
                         mServerIsAtLeast2_8_0 = false;
@@ -2061,7 +2057,7 @@ namespace DRASANEX.GameTalkViewer
 
                     // Any port text other than 9876 tints the form Salmon. An empty port leaves
                     // the system color.
-                    if (!String.IsNullOrEmpty(mServerPortNum) && (mServerPortNum != "9876" ))
+                    if (!String.IsNullOrEmpty(mServerPortNum) && (mServerPortNum != TargetManager.DEFAULT_PORT.ToString()))
                         BackColor = Color.Salmon;
                     else
                         BackColor = Color.FromName("Control"); // Set to the current "system theme color"
