@@ -466,7 +466,7 @@ namespace DRASANEX.GameTalkRouter
                     break;
                 default:
                     return;
-            };
+            }
         }
 
         /// <summary>

@@ -10,7 +10,7 @@ namespace DRASANEX.GameTalkRouter
 	/// </summary>
 	public class TcpConnect : TcpClient
 	{
-		public TcpConnect () : base  ()
+		public TcpConnect ()
 		{
 			// Turning lingering off means Close returns at once and discards any unsent data
 			// instead of waiting for it to drain.

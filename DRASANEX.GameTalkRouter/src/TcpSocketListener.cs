@@ -167,7 +167,7 @@ namespace DRASANEX.GameTalkRouter
         {
             try
             {
-                mClientSocket.BeginSend(buffer, offset, size, SocketFlags.None, new AsyncCallback(this.SendCallback), message); ;
+                mClientSocket.BeginSend(buffer, offset, size, SocketFlags.None, new AsyncCallback(this.SendCallback), message);
             }
             catch (Exception e)
             {
