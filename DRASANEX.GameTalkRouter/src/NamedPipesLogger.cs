@@ -3,7 +3,6 @@ using System.Linq;
 using System.Text;
 using System.IO;
 using System.IO.Pipes;
-using System.Reflection;
 using System.Diagnostics;
 using System.Threading;
 using DRASANEX.GameTalkMessages;
@@ -26,8 +25,6 @@ namespace DRASANEX.GameTalkRouter
         {
             try
             {
-                string version = Assembly.GetExecutingAssembly().GetName().Version.ToString();
-
                 // Each server stream takes one client at a time. A viewer that connects to an
                 // already-connected pipe waits until the connection thread recreates or frees the
                 // server.

@@ -130,7 +130,7 @@ namespace DRASANEX.GameTalkRouter
         {
             try
             {
-                int bytesSent = mClientSocket.EndSend(ar);
+                mClientSocket.EndSend(ar);
             }
             catch (NullReferenceException)
             {
