@@ -46,7 +46,7 @@ namespace DRASANEX.GameTalkRouter
                 _ToTargetLowerArray = _ToTargetLowerCase.Split(kSeparator);
                 // A leading "@" segment marks a target meant only for the named device, for
                 // example "@.Device3".
-                if (_ToTargetLowerArray[0] == "@")
+                if (_ToTargetLowerArray[0] == GameTalkMessage.sSendOnlyToSpecificTargetString)
                 {
                     // This case sends the message ONLY to the numbered device.
                     // ie Device3 would route the message and be the last to do so.

@@ -28,9 +28,9 @@ namespace DRASANEX.GameTalkRouter
                 // Each server stream takes one client at a time. A viewer that connects to an
                 // already-connected pipe waits until the connection thread recreates or frees the
                 // server.
-                mTrafficPipeServer = new NamedPipeServerStream("GameTalkTraffic", System.IO.Pipes.PipeDirection.InOut);
-                mConnectionPipeServer = new NamedPipeServerStream("GameTalkConnection", System.IO.Pipes.PipeDirection.InOut);
-                mMiscPipeServer = new NamedPipeServerStream("GameTalkMisc", System.IO.Pipes.PipeDirection.InOut);
+                mTrafficPipeServer = new NamedPipeServerStream(NamedPipes.kGameTalkTraffic, System.IO.Pipes.PipeDirection.InOut);
+                mConnectionPipeServer = new NamedPipeServerStream(NamedPipes.kGameTalkConnections, System.IO.Pipes.PipeDirection.InOut);
+                mMiscPipeServer = new NamedPipeServerStream(NamedPipes.kGameTalkMisc, System.IO.Pipes.PipeDirection.InOut);
             }
             catch
             {
@@ -215,7 +215,7 @@ namespace DRASANEX.GameTalkRouter
                             }
                             // The field is replaced outside any lock, so later locks use the new
                             // instance.
-                            mTrafficPipeServer = new NamedPipeServerStream("GameTalkTraffic", System.IO.Pipes.PipeDirection.InOut);
+                            mTrafficPipeServer = new NamedPipeServerStream(NamedPipes.kGameTalkTraffic, System.IO.Pipes.PipeDirection.InOut);
                             // Dispose clears mActive before it closes the servers, so a replacement
                             // made after that is closed here.
                             if (!mActive)
@@ -278,7 +278,7 @@ namespace DRASANEX.GameTalkRouter
                             catch
                             {
                             }
-                            mConnectionPipeServer = new NamedPipeServerStream("GameTalkConnection", System.IO.Pipes.PipeDirection.InOut);
+                            mConnectionPipeServer = new NamedPipeServerStream(NamedPipes.kGameTalkConnections, System.IO.Pipes.PipeDirection.InOut);
                             // Dispose clears mActive before it closes the servers, so a replacement
                             // made after that is closed here.
                             if (!mActive)
@@ -341,7 +341,7 @@ namespace DRASANEX.GameTalkRouter
                             catch
                             {
                             }
-                            mMiscPipeServer = new NamedPipeServerStream("GameTalkMisc", System.IO.Pipes.PipeDirection.InOut);
+                            mMiscPipeServer = new NamedPipeServerStream(NamedPipes.kGameTalkMisc, System.IO.Pipes.PipeDirection.InOut);
                             // Dispose clears mActive before it closes the servers, so a replacement
                             // made after that is closed here.
                             if (!mActive)
