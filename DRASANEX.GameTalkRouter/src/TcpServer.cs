@@ -19,8 +19,6 @@ namespace DRASANEX.GameTalkRouter
     /// </summary>
     public class TcpServer
     {
-        public delegate void AddListenerDelegate(Listener listener);
-
         public const int kDefaultPort = 9876;
 
         public TcpServer()

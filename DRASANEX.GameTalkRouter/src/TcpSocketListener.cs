@@ -223,7 +223,7 @@ namespace DRASANEX.GameTalkRouter
     /// </summary>
     public class RegisteredTcpSocket : TcpSocketListener
     {
-        public RegisteredTcpSocket(string targetName, string ipAddress, int port, string platformName, TcpServer.AddListenerDelegate addListenerDelegate, bool sameIpAddressAndPortAsServer)
+        public RegisteredTcpSocket(string targetName, string ipAddress, int port, string platformName, AddListenerDelegate addListenerDelegate, bool sameIpAddressAndPortAsServer)
             : base(targetName, ipAddress, port, platformName)
         {
             mSameIpAddressAndPortAsServer = sameIpAddressAndPortAsServer;
