@@ -75,9 +75,9 @@ namespace DRASANEX.GameTalkRouter
                 {
                     // The address is filled in only when it was not given, which is the case for
                     // accepted sockets.
-                    IPEndPoint iPEndPoint = mClientSocket.RemoteEndPoint as IPEndPoint;
-                    mIpAddress = iPEndPoint.Address.ToString();
-                    mPort = iPEndPoint.Port;
+                    IPEndPoint endPoint = mClientSocket.RemoteEndPoint as IPEndPoint;
+                    mIpAddress = endPoint.Address.ToString();
+                    mPort = endPoint.Port;
                     mUniqueName = string.Format("{0}:{1}", mIpAddress, mPort);
                 }
                 catch (Exception e)
@@ -87,15 +87,15 @@ namespace DRASANEX.GameTalkRouter
                     // parts on ':'; an IPv6 form with several colons leaves them unset.
                     Trace.WriteLine("Exception: RemoteEndPoint: " + mClientSocket.RemoteEndPoint + " RemoteEndPoint Type: " + mClientSocket.RemoteEndPoint.GetType() + Environment.NewLine + e.Message + Environment.NewLine + e.StackTrace);
                     mUniqueName = mClientSocket.RemoteEndPoint.ToString();
-                    string[] strings = mUniqueName.Split(new Char[] { ':' });
+                    string[] parts = mUniqueName.Split(new Char[] { ':' });
 
-                    if (2 == strings.Length)
+                    if (2 == parts.Length)
                     {
-                        mIpAddress = strings[0];
+                        mIpAddress = parts[0];
 
                         try
                         {
-                            mPort = Convert.ToInt32(strings[1]);
+                            mPort = Convert.ToInt32(parts[1]);
                         }
                         catch
                         { }
